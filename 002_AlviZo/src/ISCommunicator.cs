@@ -1,5 +1,4 @@
 using Torvitor;
-using Torvitor.Configuration.Capitulum.CommonTypes;
 using AlviZo.Nodes;
 using AlviZo.Topology;
 using System;
@@ -799,7 +798,7 @@ namespace AlviZo
 				Array.Copy(buffer, 8, cfgMap, cfgAddress, dataLen);
 			};
 
-			return DoOperation(new(UDP_OPERATION.NONE, module, data, 1, OPER_TIMEOUT_TAGS, cb)) & isOK;
+			return DoOperation(new ModuleSendUdpMsgData(UDP_OPERATION.NONE, module, data, 1, OPER_TIMEOUT_TAGS, cb)) & isOK;
 
 		}
 
@@ -833,7 +832,7 @@ namespace AlviZo
 				isOK = true;
 			};
 
-			return DoOperation(new(UDP_OPERATION.NONE, module, data, 1, OPER_TIMEOUT_TAGS, cb)) & isOK;
+			return DoOperation(new ModuleSendUdpMsgData(UDP_OPERATION.NONE, module, data, 1, OPER_TIMEOUT_TAGS, cb)) & isOK;
 		}
 
 		#endregion
@@ -1246,12 +1245,12 @@ namespace AlviZo
 		/// Calibrates a single node
 		/// </summary>
 		/// <returns>true if calibrated, false otherwise</returns>
-		internal Task<(bool, uint?)> CalibrateSingle(ISNode module, ushort paramId, ushort paramVal, CancellationToken ct, int maxRetries = 3)
+		internal Task<(bool success, uint? internalDelay)> CalibrateSingle(ISNode module, ushort paramId, ushort paramVal, CancellationToken ct, int maxRetries = 3)
 		{
 			return Task.Run(() => CalibrateSingleBlocking(module, paramId, paramVal, ct, maxRetries));
 		}
 
-		private (bool, uint?) CalibrateSingleBlocking(
+		private (bool success, uint? internalDelay) CalibrateSingleBlocking(
 			ISNode module,
 			ushort paramId,
 			ushort paramVal,
@@ -1523,7 +1522,7 @@ namespace AlviZo
 		/// providing resilience against the physical cable disturbance caused by impulses.
 		/// </summary>
 		/// <returns>Measured impulse count as uint, null if failed</returns>
-		internal uint? MeasureLink(ISNode reference, ISNode target, int pulses, ushort paramVal, int maxRetries = 5, CancellationToken ct = default)
+		internal uint? MeasureLink(ISNode reference, ISNode target, int pulses, ushort paramVal, int maxRetries = 5, CancellationToken ct = default, int logPressure = 0)
 		{
 			uint? measuredImpulses = null;
 			LastMeasureLinkError = null;
@@ -1599,7 +1598,7 @@ namespace AlviZo
 		internal bool EnableDisableTx_SingleOperation(ISNode module, bool enable)
 		{
 			return ExecutePwrModuleOperation(
-				enable ? UDP_OPERATION.PACKET_TXON : UDP_OPERATION.PACKET_TXOFF,
+				enable ? UDP_OPERATION.PACKET_GATEWAY_ENABLE_TX : UDP_OPERATION.PACKET_GATEWAY_DISABLE_TX,
 				module,
 				0,
 				0

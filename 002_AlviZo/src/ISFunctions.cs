@@ -1,15 +1,7 @@
 using Torvitor;
-using Torvitor.Logger;
-using AlviZo.Discover;
-using AlviZo.Jobs;
+using static Torvitor.Logger;
 using AlviZo.Nodes;
-using AlviZo.Nodes.TF;
 using AlviZo.Online;
-using AlviZo.WPR.Discover;
-using AlviZo.WPR.FWD;
-using AlviZo.WPR.PLCController;
-using AlviZo.WPR.PLCController.Alarms;
-using AlviZo.WPR.PLCController.Modules;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

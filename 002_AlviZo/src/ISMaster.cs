@@ -1,5 +1,5 @@
 using Torvitor;
-using Torvitor.Logger;
+using static Torvitor.Logger;
 using AlviZo.Nodes;
 using AlviZo.Online;
 using AlviZo.Services;
@@ -477,7 +477,7 @@ namespace AlviZo
                 var PaddingBroadcastsMS = iDevices.All(dev => !dev.Nodes.Any()) ? MulticastDeviceNotFoundPaddingMS : DefaultPaddingBroadcastsMS;
 
                 UdpRequestGroup RequestGroup = new UdpRequestGroup();
-                ManualResetEventWrapper mre = new ManualResetEventWrapper();
+                ManualResetEventWrapper mre = new ManualResetEventWrapper(false);
                 // The counter is set to the number of devices and each worker signals once, so
                 // WaitOne returns after every device has finished its discovery.
                 mre.SetCounter(iDevices.Count());

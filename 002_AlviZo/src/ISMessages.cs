@@ -1,4 +1,3 @@
-using Torvitor.Logger.Extensions;
 using AlviZo.Nodes;
 using System;
 using System.Linq;

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using Torvitor;
-using Torvitor.Logger;
+using static Torvitor.Logger;
 using AlviZo.Nodes;
 
 namespace AlviZo
@@ -13,28 +13,28 @@ namespace AlviZo
     /// </summary>
     internal class ModuleSendUdpMsgData
     {
-        public ModuleSendUdpMsgData(UDP_OPERATION rcvCode, System.Collections.Generic.IEnumerable<byte> otherRcvCodes, AlviZo.Nodes.ISNode module, UdpRequest request, int sendTimes, int timeout, Action<Byte[]> onReceived = null) : this(rcvCode, module, request, sendTimes, timeout, onReceived)
+        public ModuleSendUdpMsgData(UDP_OPERATION rcvCode, System.Collections.Generic.IEnumerable<byte> otherRcvCodes, AlviZo.Nodes.ISNode module, UdpRequest request, int retries, int timeout, Action<Byte[]> onReceived = null) : this(rcvCode, module, request, retries, timeout, onReceived)
         {
             this.MultipleRcvCodes = otherRcvCodes;
         }
         public IEnumerable<byte> MultipleRcvCodes;
         long LastLogUdpRequest = -1000L;
-        public ModuleSendUdpMsgData(UDP_OPERATION rcvCode, ISNode module, UdpRequest request, int sendTimes, int timeout, Action<Byte[]> onReceived = null)
+        public ModuleSendUdpMsgData(UDP_OPERATION rcvCode, ISNode module, UdpRequest request, int retries, int timeout, Action<Byte[]> onReceived = null)
         {
             RcvCode = rcvCode;
             Module = module;
             UdpRequest = request;
             Timeout = timeout;
-            SendTimes = sendTimes;
+            SendTimes = retries;
             OnReceived = onReceived;
         }
-        public ModuleSendUdpMsgData(UDP_OPERATION rcvCode, INetworkEndPoint ep, UdpRequest request, int sendTimes, int timeout, Action<Byte[]> onReceived = null)
+        public ModuleSendUdpMsgData(UDP_OPERATION rcvCode, INetworkEndPoint ep, UdpRequest request, int retries, int timeout, Action<Byte[]> onReceived = null)
         {
             RcvCode = rcvCode;
             CustomSendEndPoint = ep;
             UdpRequest = request;
             Timeout = timeout;
-            SendTimes = sendTimes;
+            SendTimes = retries;
             OnReceived = onReceived;
         }
         public UDP_OPERATION RcvCode { get; private set; }

@@ -1,5 +1,5 @@
 using Torvitor;
-using Torvitor.Logger;
+using static Torvitor.Logger;
 using AlviZo.Nodes;
 using System;
 using System.Collections.Generic;

@@ -6,7 +6,7 @@ using System.Net.NetworkInformation;
 using System.Text;
 using System.ComponentModel;
 using Torvitor;
-using Torvitor.Logger;
+using static Torvitor.Logger;
 
 namespace AlviZo
 {
@@ -149,7 +149,7 @@ namespace AlviZo
         /// then the first private IP, then the preferred public IP, then the first public IP.
         /// Returns null when no address qualifies.
         /// </summary>
-        internal static UnicastIPAddressInformation GetBestIPAddrInformation(NetworkInterface netwInterface, string ipAddrPrefered)
+        internal static UnicastIPAddressInformation GetBestIPAddrInformation(NetworkInterface netwInterface, string ipAddrPrefered = null)
         {
             bool foundPublicWithPrefferedIP = false;
             UnicastIPAddressInformation unicastInformationPublic = null;

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using AlviZo;
 using PcapDotNet.Core;
 using AlviZo.Online;
-using Torvitor.Logger;
+using static Torvitor.Logger;
 using System.Linq;
 using System.Runtime.InteropServices;
 

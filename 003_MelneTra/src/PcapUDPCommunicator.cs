@@ -1,4 +1,4 @@
-using Torvitor.Logger;
+using static Torvitor.Logger;
 using AlviZo;
 using PcapDotNet.Packets;
 

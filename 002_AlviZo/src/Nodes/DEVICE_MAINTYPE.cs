@@ -17,6 +17,7 @@ namespace AlviZo.Nodes
 		AI_48V = 160,
 		RAPTOR = 64,
 		GATEWAY_POWERCABLE = 80,
-		AI_POWERCABLE = 96
+		AI_POWERCABLE = 96,
+		DEMATIC = 176
 	}
 }

@@ -1,7 +1,5 @@
-using AlviZo.Projects;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.PerformanceData;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;

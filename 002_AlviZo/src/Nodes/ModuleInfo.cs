@@ -336,14 +336,14 @@ namespace AlviZo.Nodes
         /// <summary>
         /// AI_POWERCABLE uses its own register addresses, presumably because its register map is
         /// larger (1024). Every other type shares the 116/196 pair, and any connection other than
-        /// REAR gets the second value.
+        /// UPSTREAM gets the second value.
         /// </summary>
         public static ushort GetSrcConnReg(DEVICE_MAINTYPE devType, TYPE_CONNECTION conn_type)
         {
             if (devType == DEVICE_MAINTYPE.AI_POWERCABLE)
-                return (ushort)((conn_type == TYPE_CONNECTION.REAR) ? 456 : 696);
+                return (ushort)((conn_type == TYPE_CONNECTION.UPSTREAM) ? 456 : 696);
             else
-                return (ushort)((conn_type == TYPE_CONNECTION.REAR) ? 116 : 196);
+                return (ushort)((conn_type == TYPE_CONNECTION.UPSTREAM) ? 116 : 196);
         }
 
         /// <summary>
@@ -353,9 +353,9 @@ namespace AlviZo.Nodes
         public static ushort GetDstConnReg(DEVICE_MAINTYPE devType, TYPE_CONNECTION conn_type)
         {
             if (devType == DEVICE_MAINTYPE.AI_POWERCABLE)
-                return (ushort)((conn_type == TYPE_CONNECTION.REAR) ? 732 : 474);
+                return (ushort)((conn_type == TYPE_CONNECTION.UPSTREAM) ? 732 : 474);
             else
-                return (ushort)((conn_type == TYPE_CONNECTION.REAR) ? 232 : 134);
+                return (ushort)((conn_type == TYPE_CONNECTION.UPSTREAM) ? 232 : 134);
         }
 
         /// <summary>

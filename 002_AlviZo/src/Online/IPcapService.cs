@@ -1,4 +1,3 @@
-using NetworkUtils;
 
 namespace AlviZo.Online
 {

@@ -1,7 +1,7 @@
 using AlviZo.Nodes;
 using AlviZo.Online;
 using Torvitor;
-using Torvitor.Logger;
+using static Torvitor.Logger;
 using System;
 using System.Collections.Generic;
 using System.Linq;
