@@ -50,7 +50,7 @@ namespace MelneTra
 
 				var error = Communicator.OpenRawCommunicator();
 
-				if (error == NetworkManagementErrorCode.NoError)
+				if (error == NetworkManagementErrorCode.NONE)
 					UsageHandles.Add(handle);
 
 				return error;
@@ -63,7 +63,7 @@ namespace MelneTra
 
 				UsageHandles.Remove(handle);
 				if (UsageHandles.Any())
-					return NetworkManagementErrorCode.NoError;
+					return NetworkManagementErrorCode.NONE;
 				
 				return Communicator.CloseRawCommunicator();
 			}
@@ -118,12 +118,12 @@ namespace MelneTra
 			catch (Exception ex)
 			{
 				Torvitor.Logger.MainLogger.Info(string.Format("Get raw devices ex: {0}", ex));
-				return NetworkManagementErrorCode.ExceptionGetDevices;
+				return NetworkManagementErrorCode.PCAP_GET_DEVICES;
 			}
 			if (allDevices == null)
-				return NetworkManagementErrorCode.GetDevicesNull;
+				return NetworkManagementErrorCode.PCAP_DEVICES_NULL;
 			if (allDevices.Count == 0)
-				return NetworkManagementErrorCode.GetDevicesEmpty;
+				return NetworkManagementErrorCode.PCAP_DEVICES_EMPTY;
 
 			// The pcap device name embeds the Windows interface Id, and the first name that
 			// contains it is taken.
@@ -131,10 +131,10 @@ namespace MelneTra
 			if (foundDevice == null)
 			{
 				Torvitor.Logger.MainLogger.Info("PcapDevice of " + NetworkDevice.FullDescription + " (ID=" + NetworkDevice.NetwInterface.Id + ") has become null!");
-				return NetworkManagementErrorCode.FindingDevice;
+				return NetworkManagementErrorCode.PCAP_DEVICE_NOT_FOUND;
 			}
 			PcapDevice = foundDevice;
-			return NetworkManagementErrorCode.NoError;
+			return NetworkManagementErrorCode.NONE;
 		}
 
 		NetworkManagementErrorCode Open()
@@ -146,7 +146,7 @@ namespace MelneTra
 			// otherwise exit at once.
 			StopRcvFlag = false;
 			NetworkManagementErrorCode error = GetPCAPDevice();
-			if (error != NetworkManagementErrorCode.NoError)
+			if (error != NetworkManagementErrorCode.NONE)
 				return error;
 			try
 			{
@@ -158,11 +158,11 @@ namespace MelneTra
 			{
 				Torvitor.Logger.MainLogger.Info(string.Format("Open communicator ex: {0}", ex));
 				Close();
-				return NetworkManagementErrorCode.ExceptionOpenPort;
+				return NetworkManagementErrorCode.UNABLE_TO_OPEN;
 			}
 			StartRcv();
 			IsOpen = true;
-			return NetworkManagementErrorCode.NoError;
+			return NetworkManagementErrorCode.NONE;
 		}
 
 		NetworkManagementErrorCode Close()
@@ -191,7 +191,7 @@ namespace MelneTra
 			catch (Exception ex)
 			{
 			    Torvitor.Logger.MainLogger.Info(string.Format("WinPCAP Stop dev {0} exc: {1}", NetworkDevice.NetwInterface.Id, ex));
-				return NetworkManagementErrorCode.ExceptionClosePort;
+				return NetworkManagementErrorCode.UNABLE_TO_CLOSE;
 			}
 			finally
 			{
@@ -199,7 +199,7 @@ namespace MelneTra
 				// DeviceNotOpen rather than using a broken handle.
 				PacketCommunicator = null;
 			}
-			return NetworkManagementErrorCode.NoError;
+			return NetworkManagementErrorCode.NONE;
 		}
 
 		void WaitThrExit(int timeout)
@@ -237,13 +237,13 @@ namespace MelneTra
 	        if (PacketCommunicator == null)
 	        {
                 Torvitor.Logger.MainLogger.Info("Device not opened on " + NetworkDevice.FullDescription + " -> " + PcapDevice.Name);
-		        return NetworkManagementErrorCode.DeviceNotOpen;
+		        return NetworkManagementErrorCode.NOT_OPEN;
 	        }
 	        PcapDotNet.Packets.Packet packet = BuildUDPPacket(NetworkDevice, ipv4Src, destination, request);
 	        if (packet == null)
 	        {
 		        Torvitor.Logger.MainLogger.Info("Device packet fail to create on " + NetworkDevice.FullDescription + " " + PcapDevice.Name);
-		        return NetworkManagementErrorCode.FailToBuildPacket;
+		        return NetworkManagementErrorCode.PACKET_NULL;
 	        }
 
 			try
@@ -262,10 +262,10 @@ namespace MelneTra
 			catch (Exception ex)
             {
                 Torvitor.Logger.MainLogger.Error(string.Format("Exc in send udp request for adapter {0}: {1}", NetworkDevice?.FullDescription ?? "", ex));
-                return NetworkManagementErrorCode.UnknownError;
+                return NetworkManagementErrorCode.UNABLE_TO_SEND;
 			}
 
-			return NetworkManagementErrorCode.NoError;
+			return NetworkManagementErrorCode.NONE;
         }
 
 		internal NetworkManagementErrorCode SendRawRequest(AlviZo.Online.RawRequest request, int iRetries = 1, int sleep = 0)
@@ -273,7 +273,7 @@ namespace MelneTra
 			if (PacketCommunicator == null)
 			{
 				Torvitor.Logger.MainLogger.Info("Device not opened on " + NetworkDevice.FullDescription + " -> " + PcapDevice.Name);
-				return NetworkManagementErrorCode.DeviceNotOpen;
+				return NetworkManagementErrorCode.NOT_OPEN;
 			}
 
 			try
@@ -313,10 +313,10 @@ namespace MelneTra
 			catch (Exception ex)
 			{
 				Torvitor.Logger.MainLogger.Error(string.Format("Exc in send raw request for adapter {0}: {1}", NetworkDevice?.FullDescription ?? "", ex));
-				return NetworkManagementErrorCode.UnknownError;
+				return NetworkManagementErrorCode.UNABLE_TO_SEND;
 			}
 
-			return NetworkManagementErrorCode.NoError;
+			return NetworkManagementErrorCode.NONE;
 		}
 
 		static PcapDotNet.Packets.Packet BuildUDPPacket(NetworkDevice devSrc, IPv4Addressation ipv4Src, INetworkEndPoint destination, UdpRequest request)
@@ -436,7 +436,7 @@ namespace MelneTra
 			if(!IsOpen || !IsRunning)
 			{
 				NetworkManagementErrorCode error = Open();
-				if (error != NetworkManagementErrorCode.NoError)
+				if (error != NetworkManagementErrorCode.NONE)
 					return error;
 			}
 
@@ -445,7 +445,7 @@ namespace MelneTra
 
 			SetDevFilter();
 
-			return NetworkManagementErrorCode.NoError;
+			return NetworkManagementErrorCode.NONE;
 		}
 
 		internal NetworkManagementErrorCode CloseUdpCommunicator(PcapUDPCommunicator communicator)
@@ -453,13 +453,13 @@ namespace MelneTra
 			UdpCommunicators.Remove(communicator);
 
 			if (!IsOpen)
-				return NetworkManagementErrorCode.NoError;
+				return NetworkManagementErrorCode.NONE;
 
 			SetDevFilter();
 
 			// The filter is narrowed before the decision to close, so the users that remain keep
 			// receiving only their own ports.
-			return ShouldBeClosed ? Close() : NetworkManagementErrorCode.NoError;
+			return ShouldBeClosed ? Close() : NetworkManagementErrorCode.NONE;
 		}
 
 		internal bool HasUdpCommunicator(PcapUDPCommunicator communicator)
@@ -472,23 +472,23 @@ namespace MelneTra
 			if (!IsOpen || !IsRunning)
 			{
 				NetworkManagementErrorCode error = Open();
-				if (error != NetworkManagementErrorCode.NoError)
+				if (error != NetworkManagementErrorCode.NONE)
 					return error;
 			}
 
 			SetDevFilter();
 
-			return NetworkManagementErrorCode.NoError;
+			return NetworkManagementErrorCode.NONE;
 		}
 
 		internal NetworkManagementErrorCode CloseRawCommunicator()
 		{
 			if (!IsOpen)
-				return NetworkManagementErrorCode.NoError;
+				return NetworkManagementErrorCode.NONE;
 
 			SetDevFilter();
 
-			return ShouldBeClosed ? Close() : NetworkManagementErrorCode.NoError;
+			return ShouldBeClosed ? Close() : NetworkManagementErrorCode.NONE;
 		}
 
 		private NetworkManagementErrorCode SetDevFilter()
@@ -521,16 +521,16 @@ namespace MelneTra
 			try
 			{
 				if (PacketCommunicator == null)
-					return NetworkManagementErrorCode.DeviceNotOpen;
+					return NetworkManagementErrorCode.NOT_OPEN;
 				PacketCommunicator.SetFilter(filter);
 			}
 			catch (Exception ex)
 			{
 				Torvitor.Logger.MainLogger.Info(string.Format("Set filter on {0} communicator ex: {1}", NetworkDevice.FullDescription, ex));
-				return NetworkManagementErrorCode.ExceptionSetFilter;
+				return NetworkManagementErrorCode.PCAP_SET_FILTER_FAIL;
 			}
 
-			return NetworkManagementErrorCode.NoError;
+			return NetworkManagementErrorCode.NONE;
 		}
 	}
 }

@@ -43,7 +43,7 @@ namespace MelneTra
             // endpoint is open.
             IsSignalStopReceiving = false;
             var result = Communicator.OpenUdpCommunicator(this);
-            if(result == NetworkManagementErrorCode.NoError)
+            if(result == NetworkManagementErrorCode.NONE)
             {
                 IsOpen = true;
             }
