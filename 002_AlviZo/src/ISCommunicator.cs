@@ -842,6 +842,7 @@ namespace AlviZo
 			UdpRequest? data = ISMessages.BuildUDPRequest(UDP_OPERATION.PACKET_UDP_GET_SOURCE_MAC, module);
 			if (data == null) return null;
 
+			byte[]? macAddr = null;
 			Action<byte[]> cb = (buffer) =>
 			{
 				if (buffer.Length < 14) //8+6 = 14 (buffer[8..13])
@@ -854,13 +855,13 @@ namespace AlviZo
 				for (int i = 0; i < 6; i++) macAddrObfuscatedBytes[i] = (byte)(buffer[8 + i] ^ 0xDB);
 
 				Logger.MainLogger.Info($"{module.NodeSerialNumber} is communicating over MAC {string.Join(":", macAddrObfuscatedBytes.Select(b => $"{b:X2}"))}");
-
+				macAddr = macAddrObfuscatedBytes;
 			};
 
 			DoOperation(new ModuleSendUdpMsgData(UDP_OPERATION.PACKET_UDP_GET_SOURCE_MAC_RESP, module, data, 2, OPER_TIMEOUT, cb));
 
 
-			return null;
+			return macAddr;
 		}
 
 		/// <summary>

@@ -315,7 +315,7 @@ namespace AlviZo
 
                 Array.Copy(module.IPv4Address.AsArrayForSetPackage(), 0, data, MIN_PACKET_LEN_IS_PROTOCOL, MIN_PACKET_LEN_IS_PROTOCOL);
 
-                data[25] = module.FirstLastFlag;
+                data[24] = module.FirstLastFlag;
                 data[25] = module.NodeSubtype;
                 data[26] = module.NodeFWVersion.Major;
                 data[27] = module.NodeFWVersion.Minor;
