@@ -22,13 +22,13 @@ namespace Plant
 		public string Mask { get; set; } = "255.255.255.0";
 		public string Gateway { get; set; } = "0.0.0.0";
 		public byte Subtype { get; set; }
-		public byte[] Fw { get; set; } = { 0, 0 };
+		public List<byte> Fw { get; set; } = new List<byte> { 0, 0 };
 		public byte FirstLast { get; set; }
 		public uint LockBits { get; set; }
 		public bool Locked { get; set; }
 		public string ProfinetName { get; set; } = "";
 		public List<Function> Functions { get; set; } = new List<Function>();
-		public byte[] ProcessData { get; set; } = Array.Empty<byte>();
+		public List<byte> ProcessData { get; set; } = new List<byte>();
 		public List<uint> Left { get; set; } = new List<uint>();
 		public List<uint> Right { get; set; } = new List<uint>();
 		/// <summary>Firmware without the UDP factory default and the new lock-bits read.</summary>

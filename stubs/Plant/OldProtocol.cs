@@ -79,7 +79,7 @@ namespace Plant
 
 				case UDP_OPERATION.PACKET_UDP_GET_PROCESS_DATA when serialAt12 == m.Serial:
 					Log(m, $"{op}");
-					Reply(m, f, Answer(UDP_OPERATION.PACKET_UDP_GET_PROCESS_DATA_RESP, req, m.ProcessData));
+					Reply(m, f, Answer(UDP_OPERATION.PACKET_UDP_GET_PROCESS_DATA_RESP, req, m.ProcessData.ToArray()));
 					break;
 
 				case UDP_OPERATION.PACKET_UDP_GET_PROFINET_NAME when serialAt12 == m.Serial:

@@ -21,19 +21,19 @@ namespace AlviZo.Tests
             Plant = Plant.Start(
                 new ModuleSpec
                 {
-                    Serial = AI, Ip = Plant.Ip(41), Subtype = 0x90, Fw = new byte[] { 107, 2 }, ProfinetName = "conveyor-7",
-                    ProcessData = new byte[] { 1, 2, 3, 4, 5, 6 }, Left = new[] { OLD_AI }, Right = new[] { ERSC, 999999u },
+                    Serial = AI, Ip = Plant.Ip(41), Subtype = 0x90, Fw = new[] { 107, 2 }, ProfinetName = "conveyor-7",
+                    ProcessData = new[] { 1, 2, 3, 4, 5, 6 }, Left = new[] { OLD_AI }, Right = new[] { ERSC, 999999u },
                     Functions = new object[]
                     {
                         new { Name = "Speed", Values = new ushort[] { 1, 16, 40, 0, 0, 3000, 7 } },
                         new { Name = "Accel", Values = new ushort[] { 2, 8, 41, 8, 1, 255, 7 } },
                     },
                 },
-                new ModuleSpec { Serial = OLD_AI, Ip = Plant.Ip(42), Subtype = 0x90, Fw = new byte[] { 105, 1 }, OldFirmware = true, LockBits = 0x10 },
-                new ModuleSpec { Serial = ERSC, Ip = Plant.Ip(43), Subtype = 0x01, Fw = new byte[] { 5, 8 } },
-                new ModuleSpec { Serial = MOVER, Ip = Plant.Ip(44), Subtype = 0x01, Fw = new byte[] { 5, 8 } },
-                new ModuleSpec { Serial = LOCKER, Ip = Plant.Ip(45), Subtype = 0x01, Fw = new byte[] { 5, 8 } },
-                new ModuleSpec { Serial = FRESH, Ip = Plant.Ip(46), Subtype = 0x01, Fw = new byte[] { 5, 8 }, FirstLast = 1, LockBits = 0x20 });
+                new ModuleSpec { Serial = OLD_AI, Ip = Plant.Ip(42), Subtype = 0x90, Fw = new[] { 105, 1 }, OldFirmware = true, LockBits = 0x10 },
+                new ModuleSpec { Serial = ERSC, Ip = Plant.Ip(43), Subtype = 0x01, Fw = new[] { 5, 8 } },
+                new ModuleSpec { Serial = MOVER, Ip = Plant.Ip(44), Subtype = 0x01, Fw = new[] { 5, 8 } },
+                new ModuleSpec { Serial = LOCKER, Ip = Plant.Ip(45), Subtype = 0x01, Fw = new[] { 5, 8 } },
+                new ModuleSpec { Serial = FRESH, Ip = Plant.Ip(46), Subtype = 0x01, Fw = new[] { 5, 8 }, FirstLast = 1, LockBits = 0x20 });
             ISMaster.Current.Discover();
         }
 

@@ -16,12 +16,12 @@ namespace AlviZo.Tests
         public string Ip { get; set; }
         public string Mask { get; set; } = "255.255.255.0";
         public byte Subtype { get; set; } = 0x90;
-        public byte[] Fw { get; set; } = { 107, 2 };
+        public int[] Fw { get; set; } = { 107, 2 };
         public byte FirstLast { get; set; }
         public uint LockBits { get; set; }
         public string ProfinetName { get; set; } = "";
         public object[] Functions { get; set; } = Array.Empty<object>();
-        public byte[] ProcessData { get; set; } = Array.Empty<byte>();
+        public int[] ProcessData { get; set; } = Array.Empty<int>();
         public uint[] Left { get; set; } = Array.Empty<uint>();
         public uint[] Right { get; set; } = Array.Empty<uint>();
         public bool OldFirmware { get; set; }
