@@ -51,7 +51,7 @@ namespace AlviZo
 		protected override int OPER_TIMEOUT => 1000;
 		protected override int OPER_TIMEOUT_BIGGER_DATA => 2000;
 		protected override int OPER_TIMEOUT_TAGS => 500;
-		protected override int OPER_TIMEOUT_PWRCABLE_MEASUREMENT => 1000;
+		protected override int OPER_TIMEOUT_PWRCABLE_MEASUREMENT => 500;
 
 		private IUDPCommunicator _communicator;
 		protected override IUDPCommunicator Communicator => _communicator ??= ISMaster.Current.GetMainCommunicator(this);

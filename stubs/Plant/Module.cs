@@ -34,6 +34,15 @@ namespace Plant
 		/// <summary>Firmware without the UDP factory default and the new lock-bits read.</summary>
 		public bool OldFirmware { get; set; }
 
+		/// <summary>Power cable: the serial of the gateway whose cable the module sits on (the gateway's
+		/// own serial for the gateway), 0 for none; the distance along it from the gateway, in metres.</summary>
+		public uint Cable { get; set; }
+		public double Distance { get; set; }
+		/// <summary>What a self-calibration reports, and what the gateway's measurements rest on.</summary>
+		public ushort InternalDelay { get; set; } = 80;
+		/// <summary>Never answers on the power-cable protocol.</summary>
+		public bool Mute { get; set; }
+
 		public byte[] Cfg { get; } = new byte[256];
 		public bool TraceRunning { get; set; }
 

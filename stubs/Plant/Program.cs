@@ -91,6 +91,11 @@ namespace Plant
 					Payload = frame[(udp + 8)..Math.Min(frame.Length, udp + udpLen)],
 				};
 				if (f.Payload.Length == 0) return;
+				if (f.DstPort == IS_PORT && f.Payload.Length >= 12 && f.Payload[0] == 18 && f.Payload[1] == 83)
+				{
+					HandlePowerCable(f, Targets(f));
+					return;
+				}
 
 				foreach (var module in Targets(f))
 				{

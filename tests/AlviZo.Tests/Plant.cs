@@ -25,6 +25,10 @@ namespace AlviZo.Tests
         public uint[] Left { get; set; } = Array.Empty<uint>();
         public uint[] Right { get; set; } = Array.Empty<uint>();
         public bool OldFirmware { get; set; }
+        public uint Cable { get; set; }
+        public double Distance { get; set; }
+        public ushort InternalDelay { get; set; } = 80;
+        public bool Mute { get; set; }
     }
 
     /// <summary>
