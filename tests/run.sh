@@ -5,16 +5,25 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
-# libpcap for the capture stand-in and the plant (SharpPcap); iproute2 for the wire
-if ! ldconfig -p | grep -q 'libpcap\.so\.0\.8' || ! command -v ip >/dev/null; then
+# libpcap for the capture stand-in and the plant (SharpPcap); iproute2 for the wire; gcc for the
+# kernel32 stand-in
+if ! ldconfig -p | grep -q 'libpcap\.so\.0\.8' || ! command -v ip >/dev/null || ! command -v gcc >/dev/null; then
 	apt-get update -qq
-	DEBIAN_FRONTEND=noninteractive apt-get install -y -qq libpcap0.8 iproute2
+	DEBIAN_FRONTEND=noninteractive apt-get install -y -qq libpcap0.8 iproute2 gcc libc6-dev
 fi
 
 dotnet build Library.sln
+
+# PcapService checks for the capture assemblies at AppContext.BaseDirectory + @"\PcapDotNet.X.dll"
+# and loads them through kernel32: the assemblies under those names, and the kernel32 stand-in
+# where .NET's probing for "kernel32" and "kernel32.dll" finds it.
+out=tests/AlviZo.Tests/bin/Debug/net10.0
+for part in Base Core Packets; do cp "$out/PcapDotNet.$part.dll" "$out/\\PcapDotNet.$part.dll"; done
+gcc -shared -fPIC -O2 -o "$out/libkernel32.so" stubs/kernel32/kernel32.c
+cp "$out/libkernel32.so" "$out/kernel32.dll.so"
 
 source stubs/Plant/wire.sh
 trap wire_down EXIT
 wire_up
 export PLANT_DLL="$PWD/stubs/Plant/bin/Debug/net10.0/Plant.dll"
-ip netns exec "$LIB_NETNS" dotnet test tests/AlviZo.Tests --no-build
+ip netns exec "$LIB_NETNS" dotnet test tests/AlviZo.Tests --no-build "$@"

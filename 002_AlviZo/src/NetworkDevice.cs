@@ -56,6 +56,16 @@ namespace AlviZo
 		private IUDPCommunicator _communicator;
 		protected override IUDPCommunicator Communicator => _communicator ??= ISMaster.Current.GetMainCommunicator(this);
 
+		/// <summary>
+		/// The communicator is dropped with the stop, so the next start makes a new one for the
+		/// current address (and for capture when it has become available since).
+		/// </summary>
+		public override void Stop()
+		{
+			base.Stop();
+			_communicator = null;
+		}
+
 		#region IP addresses
 
 		public SafeList<IPv4Addressation> IPAddressesList { get; private set; } = new SafeList<IPv4Addressation>();

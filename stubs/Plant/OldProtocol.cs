@@ -154,6 +154,27 @@ namespace Plant
 			}
 		}
 
+		const byte OLD_RAW_PROTOCOL = 128;
+		const byte RAW_FACTORY_DEFAULT = 77;
+
+		/// <summary>
+		/// Raw frames of the old protocol: EtherType 128, operation; the payload from byte 14 holds
+		/// the module's serial at 10-13. The answer is a raw frame with the response operation
+		/// (request + 1) and the request's payload.
+		/// </summary>
+		void HandleRaw(byte[] frame, byte[] srcMac, byte[] dstMac)
+		{
+			byte[] payload = frame[14..];
+			if (payload.Length < 14) return;
+			foreach (var m in Modules.Where(m => m.Mac.SequenceEqual(dstMac) || dstMac.All(b => b == 0xFF)).ToList())
+			{
+				if (WireFormat.BE(payload, 10) != m.Serial || frame[13] != RAW_FACTORY_DEFAULT) continue;
+				m.FactoryDefault();
+				Log(m, "RAW PACKET_FACTORY_DEFAULT");
+				SendRaw(m, srcMac, (ushort)(OLD_RAW_PROTOCOL << 8 | RAW_FACTORY_DEFAULT + 1), payload);
+			}
+		}
+
 		/// <summary>Header of an old-layout answer: operation, flags, payload length, the request's session.</summary>
 		static byte[] Answer(UDP_OPERATION op, byte[] req, byte[] payload, byte flags = 0)
 		{

@@ -75,6 +75,7 @@ namespace Plant
 			int etherType = frame[12] << 8 | frame[13];
 
 			if (etherType == 0x0806 && frame.Length >= 42) HandleArp(frame, srcMac);
+			else if (frame[12] == OLD_RAW_PROTOCOL) HandleRaw(frame, srcMac, dstMac);
 			else if (etherType == 0x0800 && frame.Length >= 42 && frame[23] == 17)
 			{
 				int ihl = (frame[14] & 0x0F) * 4;

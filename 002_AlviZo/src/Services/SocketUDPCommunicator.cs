@@ -203,6 +203,10 @@ namespace AlviZo.Services
 					RcvThr.Join(1000);
 				return;
 			}
+			// The flags are reset before the thread starts, so a stop signalled right after Open
+			// is not lost.
+			SuspendRcvFlag = false;
+			StopRcvFlag = false;
 			try
 			{
 				RcvThr = new Thread(new ThreadStart(ReceivePackets));
@@ -218,10 +222,6 @@ namespace AlviZo.Services
 		{
 			try
 			{
-				// The flags are reset here on the new thread, so a stop signalled before it runs
-				// is lost.
-				SuspendRcvFlag = false;
-				StopRcvFlag = false;
 				if (socket == null)
 				{
 					Torvitor.Logger.MainLogger.Error("Receive packets of device " + DeviceDescription + " started with socket = null");
