@@ -22,6 +22,14 @@ namespace AlviZo.Tests
             Assert.Equal(Plant.Setting("LIB_ADDR").Split('/')[0], adapter.StrIPAddress);
             Assert.Contains(adapter.IPAddresses, addr => addr.StrIP == adapter.StrIPAddress);
             Assert.Empty(ISMaster.Current.UnlinkedDevices);
+
+            // A host route is asked for only outside the adapter's subnet.
+            var neighbour = IPv4Addressation.FromBigEndian(adapter.MainIPAddr.IPAddrDword + 1);
+            var elsewhere = IPv4Addressation.FromBigEndian(adapter.MainIPAddr.IPAddrDword + 0x100);
+            Assert.False(adapter.GetRouteIdx(adapter.MainIPAddr, neighbour, out uint? idx));
+            Assert.Null(idx);
+            Assert.True(adapter.GetRouteIdx(adapter.MainIPAddr, elsewhere, out idx));
+            Assert.Equal((uint)adapter.NetwInterface.GetIPProperties().GetIPv4Properties().Index, idx);
         }
 
         [Fact]
@@ -40,6 +48,7 @@ namespace AlviZo.Tests
                 Assert.Equal(DEVICE_MAINTYPE.AI, nodes[0].NodeEnumType);
                 Assert.Equal("106.12", nodes[0].FWVersion.ToStringFull());
                 Assert.Equal(1, nodes[0].FirstLastFlag);
+                Assert.True(nodes[0].IsConnectable);
                 Assert.Equal(ISNode.GetMACAddrOf(260002), nodes[1].MACAddr);
                 Assert.Equal(DEVICE_MAINTYPE.ERSC, nodes[1].NodeEnumType);
                 Assert.Equal(nodes[0].DiscoverID, nodes[1].DiscoverID);
