@@ -38,11 +38,13 @@ namespace AlviZo.Tests
             var a = new ModuleSpec { Serial = 260001, Ip = Plant.Ip(31), Subtype = 0x96, Fw = new[] { 106, 12 }, FirstLast = 1 };
             var b = new ModuleSpec { Serial = 260002, Ip = Plant.Ip(32), Subtype = 0x01, Fw = new[] { 5, 8 } };
             int discoverID = ISMaster.Current.DiscoverID;
+            NodeLocal gone;
             using (var plant = Plant.Start(a, b))
             {
                 ISMaster.Current.Discover();
                 var nodes = Plant.Adapter.Nodes.Where(n => n.NodeSerialNumber >= 260001 && n.NodeSerialNumber <= 260002).OrderBy(n => n.NodeSerialNumber).ToList();
                 Assert.Equal(2, nodes.Count);
+                gone = nodes[0];
                 Assert.Equal(a.Ip, nodes[0].StrIPAddr);
                 Assert.Equal("255.255.255.0", nodes[0].SubnetMask);
                 Assert.Equal(DEVICE_MAINTYPE.AI, nodes[0].NodeEnumType);
@@ -60,6 +62,8 @@ namespace AlviZo.Tests
                 ISMaster.Current.Discover();
                 Assert.DoesNotContain(Plant.Adapter.Nodes, n => n.NodeSerialNumber == 260001);
                 Assert.Contains(Plant.Adapter.Nodes, n => n.NodeSerialNumber == 260002);
+                Assert.Equal(OPER_STATE.NO_ENDPOINT_FOUND_FOR_NODE, gone.FactoryDefault().Result);
+                Assert.Equal(OPER_STATE.NO_ENDPOINT_FOUND_FOR_NODE, gone.SetFirstLast(1).Result);
             }
         }
 
