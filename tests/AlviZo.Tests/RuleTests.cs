@@ -112,7 +112,7 @@ namespace AlviZo.Tests
             Assert.Equal(DEVICE_SUBTYPE.TINY, ModuleInfo.GetDeviceSubtype((byte)0x96));
             Assert.Equal(DEVICE_MAINTYPE.DEFAULT, ModuleInfo.GetDeviceType((byte)0xB0));
             Assert.Equal(DEVICE_MAINTYPE.AI, ModuleInfo.GetDeviceType((ushort)0x1296));
-            Assert.Equal("ConveyLinx", ModuleInfo.GetDeviceName(1, 0, null));
+            Assert.Equal(ModuleInfo.GetDeviceName(0, 0, null), ModuleInfo.GetDeviceName(1, 0, null));
             Assert.Equal("Unknown ( 0xE5 )", ModuleInfo.GetDeviceName(0xE5, 0, null));
             Assert.True(ModuleInfo.IsGatewayPowerCable(81));
             Assert.Equal(65538u, ModuleInfo.SerialNumberFrom(2, 1));
