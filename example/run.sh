@@ -4,14 +4,11 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
-if ! ldconfig -p | grep -q 'libpcap\.so\.0\.8' || ! command -v ip >/dev/null; then
-	apt-get update -qq
-	DEBIAN_FRONTEND=noninteractive apt-get install -y -qq libpcap0.8 iproute2
-fi
+source stubs/Plant/wire.sh
+wire_packages
 dotnet build -v q stubs/Plant/Plant.csproj
 dotnet build -v q example/Example.csproj
 
-source stubs/Plant/wire.sh
 trap wire_down EXIT
 wire_up
 log=$(mktemp)

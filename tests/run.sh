@@ -5,12 +5,11 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
-# libpcap for the capture stand-in and the plant (SharpPcap); iproute2 for the wire; gcc for the
-# kernel32 stand-in
-if ! ldconfig -p | grep -q 'libpcap\.so\.0\.8' || ! command -v ip >/dev/null || ! command -v gcc >/dev/null; then
-	apt-get update -qq
-	DEBIAN_FRONTEND=noninteractive apt-get install -y -qq libpcap0.8 iproute2 gcc libc6-dev
-fi
+# What the wire and the plant need, and gcc for the kernel32 stand-in
+source stubs/Plant/wire.sh
+extra=()
+command -v gcc >/dev/null || extra=(gcc libc6-dev)
+wire_packages "${extra[@]}"
 
 dotnet build Library.sln
 
@@ -22,7 +21,6 @@ for part in Base Core Packets; do cp "$out/PcapDotNet.$part.dll" "$out/\\PcapDot
 gcc -shared -fPIC -O2 -o "$out/libkernel32.so" stubs/kernel32/kernel32.c
 cp "$out/libkernel32.so" "$out/kernel32.dll.so"
 
-source stubs/Plant/wire.sh
 trap wire_down EXIT
 wire_up
 export PLANT_DLL="$PWD/stubs/Plant/bin/Debug/net10.0/Plant.dll"

@@ -328,7 +328,7 @@ namespace AlviZo
 			serials.Clear();
 			int end = Math.Min(buffer.Length, 8 + buffer[3]);
 			for (int idx = 12; idx + 4 <= end; idx += 4)
-				serials.Add((uint)(buffer[idx] << 24 | buffer[idx + 1] << 16 | buffer[idx + 2] << 8 | buffer[idx + 3]));
+				serials.Add(BitConverter.ToUInt32(buffer, idx).SwapEndianness());
 		}
 
 		private ModuleSendUdpMsgData BuildNodeMessage(UDP_OPERATION operation, UDP_OPERATION rcvCode, NodeLocal node, Action<byte[]> onReceived = null)

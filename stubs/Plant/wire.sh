@@ -28,8 +28,19 @@ wire_down() {
 	done
 }
 
+# Installs what the wire and the plant need (iproute2; libpcap for SharpPcap) and any packages
+# named, when missing.
+wire_packages() {
+	local packages=("$@")
+	command -v ip >/dev/null || packages+=(iproute2)
+	ldconfig -p | grep -q 'libpcap\.so\.0\.8' || packages+=(libpcap0.8)
+	if [ ${#packages[@]} -gt 0 ]; then
+		apt-get update -qq
+		DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${packages[@]}"
+	fi
+}
+
 wire_up() {
-	command -v ip >/dev/null || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq iproute2; }
 	wire_down
 	ip netns add "$LIB_NETNS"
 	ip netns add "$PLANT_NETNS"
