@@ -65,7 +65,7 @@ namespace AlviZo.Tests
             NodeLocalPair nodes;
             using (var plant = Plant.Start(old, current))
             {
-                nodes = new NodeLocalPair(Plant.Discovered(290201), Plant.Adapter.Nodes.Single(n => n.NodeSerialNumber == 290202));
+                nodes = new NodeLocalPair(Plant.Discovered(290201), Plant.Node(290202));
                 Assert.Equal(OPER_STATE.OK, nodes.Old.FactoryDefault().Result);
                 Assert.Contains("290201 RAW PACKET_FACTORY_DEFAULT", plant.Lines);
                 Assert.Equal(OPER_STATE.OK, nodes.Old.DiscoverByUnicast().Result);

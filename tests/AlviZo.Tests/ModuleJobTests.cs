@@ -37,8 +37,6 @@ namespace AlviZo.Tests
             ISMaster.Current.Discover();
         }
 
-        public NodeLocal Node(uint serial) => Plant.Adapter.Nodes.Single(n => n.NodeSerialNumber == serial);
-
         public void Dispose() => Plant.Dispose();
     }
 
@@ -58,12 +56,12 @@ namespace AlviZo.Tests
         [Fact]
         public void DiscoverByUnicast_RefreshesTheNodeAndTheNodes()
         {
-            var node = _f.Node(PlantFixture.ERSC);
+            var node = Plant.Node(PlantFixture.ERSC);
             Assert.Equal(OPER_STATE.OK, node.DiscoverByUnicast().Result);
             Assert.True(node.IsDiscoveredByUnicast);
             Assert.True(Logged(PlantFixture.ERSC, "PACKET_PING_ALL_REQUEST unicast"));
 
-            var results = new ISNode[] { node, _f.Node(PlantFixture.AI) }.DiscoverByUnicast().ToList();
+            var results = new ISNode[] { node, Plant.Node(PlantFixture.AI) }.DiscoverByUnicast().ToList();
             Assert.Equal(2, results.Count);
             Assert.All(results, r => Assert.Equal(OPER_STATE.OK, r.Result));
         }
@@ -71,24 +69,24 @@ namespace AlviZo.Tests
         [Fact]
         public void SetIP_ThenReorderIPs_GivesSequentialAddresses()
         {
-            var mover = _f.Node(PlantFixture.MOVER);
+            var mover = Plant.Node(PlantFixture.MOVER);
             var result = mover.SetIP(Plant.Ip(144));
             Assert.Equal(OPER_STATE.OK, result.Result);
             Assert.Equal(Plant.Ip(144), mover.StrIPAddr);
             Assert.Equal("255.255.255.0", mover.SubnetMask);
             Assert.True(Logged(PlantFixture.MOVER, $"PACKET_SET_IP_SERIAL {Plant.Ip(144)} 255.255.255.0"));
 
-            var results = new ISNode[] { mover, _f.Node(PlantFixture.LOCKER) }.ReorderIPs().ToList();
+            var results = new ISNode[] { mover, Plant.Node(PlantFixture.LOCKER) }.ReorderIPs().ToList();
             Assert.All(results, r => Assert.Equal(OPER_STATE.OK, r.Result));
             Assert.Equal(Plant.Ip(20), mover.StrIPAddr);
-            Assert.Equal(Plant.Ip(21), _f.Node(PlantFixture.LOCKER).StrIPAddr);
+            Assert.Equal(Plant.Ip(21), Plant.Node(PlantFixture.LOCKER).StrIPAddr);
             Assert.Equal(OPER_STATE.OK, mover.DiscoverByUnicast().Result);
         }
 
         [Fact]
         public void LockNetwork_LocksNodesAndUnlocksTheWholeWire()
         {
-            var locker = _f.Node(PlantFixture.LOCKER);
+            var locker = Plant.Node(PlantFixture.LOCKER);
             var locked = new ISNode[] { locker }.LockNetwork(true).Single();
             Assert.Equal(OPER_STATE.OK, locked.Result);
             Assert.Equal(0x80, locker.PacketFlags & 0x80);
@@ -103,7 +101,7 @@ namespace AlviZo.Tests
         [Fact]
         public void LockBits_ReadAndSet_ForANodeAndForNodes()
         {
-            var ersc = _f.Node(PlantFixture.ERSC);
+            var ersc = Plant.Node(PlantFixture.ERSC);
             Assert.Equal(OPER_STATE.OK, ersc.SetLockPLCMode(true).Result);
             Assert.True(ersc.LockPLCMode);
             Assert.Equal(OPER_STATE.OK, ersc.SetDHCP(true).Result);
@@ -113,7 +111,7 @@ namespace AlviZo.Tests
             Assert.True(Logged(PlantFixture.ERSC, "PACKET_READ_LOCK_BITS 0x30"));
 
             // The old firmware answers only the old read, which the second try sends.
-            var oldAI = _f.Node(PlantFixture.OLD_AI);
+            var oldAI = Plant.Node(PlantFixture.OLD_AI);
             var results = new ISNode[] { ersc, oldAI }.ReadLockBits().ToList();
             Assert.All(results, r => Assert.Equal(OPER_STATE.OK, r.Result));
             Assert.True(oldAI.LockPLCMode);
@@ -128,7 +126,7 @@ namespace AlviZo.Tests
         [Fact]
         public void SetFirstLast_IsKeptByALaterSetIP()
         {
-            var ersc = _f.Node(PlantFixture.ERSC);
+            var ersc = Plant.Node(PlantFixture.ERSC);
             Assert.Equal(OPER_STATE.OK, ersc.SetFirstLast(1).Result);
             Assert.Equal(1, ersc.FirstLastFlag);
             Assert.True(Logged(PlantFixture.ERSC, "PACKET_SET_FIRST_LAST 1"));
@@ -141,7 +139,7 @@ namespace AlviZo.Tests
         [Fact]
         public void ReadProcessData_ReturnsTheModulesData()
         {
-            byte[] data = _f.Node(PlantFixture.AI).ReadProcessData(0, 0);
+            byte[] data = Plant.Node(PlantFixture.AI).ReadProcessData(0, 0);
             Assert.Equal((byte)UDP_OPERATION.PACKET_UDP_GET_PROCESS_DATA_RESP, data[0]);
             Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6 }, data.Skip(8).ToArray());
         }
@@ -149,7 +147,7 @@ namespace AlviZo.Tests
         [Fact]
         public void ReadProfinetName_ReadsTheName()
         {
-            var ai = _f.Node(PlantFixture.AI);
+            var ai = Plant.Node(PlantFixture.AI);
             Assert.True(ai.ReadProfinetName());
             Assert.Equal("conveyor-7", ai.ProfinetName);
         }
@@ -157,7 +155,7 @@ namespace AlviZo.Tests
         [Fact]
         public void ReadCustomFunctions_ParsesEveryRecord()
         {
-            var functions = _f.Node(PlantFixture.AI).ReadCustomFunctions().ToList();
+            var functions = Plant.Node(PlantFixture.AI).ReadCustomFunctions().ToList();
             Assert.Equal(2, functions.Count);
             Assert.Equal("Speed", functions[0].Name.TrimEnd('\0'));
             Assert.Equal(new ushort[] { 1, 16, 40, 0, 0, 3000, 7 },
@@ -169,7 +167,7 @@ namespace AlviZo.Tests
         [Fact]
         public void StartTraceTask_ReturnsTheModulesCode()
         {
-            var ai = _f.Node(PlantFixture.AI);
+            var ai = Plant.Node(PlantFixture.AI);
             int first = ai.StartTraceTask(new byte[] { 1, 0, 2, 0 });
             Assert.Equal(0, first);
             Assert.Equal(1, ai.StartTraceTask(new byte[] { 1, 0, 2, 0 }));
@@ -179,14 +177,14 @@ namespace AlviZo.Tests
         [Fact]
         public void GetMACAddrOfEPWhereNodeIsCommunicating_IsTheAdaptersMAC()
         {
-            byte[] mac = _f.Node(PlantFixture.AI).GetMACAddrOfEPWhereNodeIsCommunicating();
+            byte[] mac = Plant.Node(PlantFixture.AI).GetMACAddrOfEPWhereNodeIsCommunicating();
             Assert.Equal(Plant.Adapter.MACAddr.GetAddressBytes(), mac);
         }
 
         [Fact]
         public void ConfigurationTags_WrittenThenReadBack()
         {
-            var ai = _f.Node(PlantFixture.AI);
+            var ai = Plant.Node(PlantFixture.AI);
             Assert.True(ai.WriteConfigurationTag(UDP_OPERATION.PACKET_CFG_WRITE_TAG, 10, 0, 2, 0x1234));
             Assert.True(ai.WriteConfigurationTag(UDP_OPERATION.PACKET_CFG_SET_BIT, 20, 11, 0, 0));
             Assert.True(ai.WriteConfigurationTag(UDP_OPERATION.PACKET_CFG_SET_BIT, 20, 3, 0, 0));
@@ -204,17 +202,17 @@ namespace AlviZo.Tests
         [Fact]
         public void ResetAndUpgradeMessages_ReachTheModules()
         {
-            Assert.Equal(OPER_STATE.OK, _f.Node(PlantFixture.ERSC).SendResetMessage().Single().Result);
+            Assert.Equal(OPER_STATE.OK, Plant.Node(PlantFixture.ERSC).SendResetMessage().Single().Result);
             Assert.True(Logged(PlantFixture.ERSC, "RESET"));
 
-            var mover = _f.Node(PlantFixture.MOVER);
+            var mover = Plant.Node(PlantFixture.MOVER);
             Assert.Equal(OPER_STATE.OK, Plant.Adapter.SendResetMessage(new IModuleID[] { mover }).Single().Result);
             Assert.True(Logged(PlantFixture.MOVER, "RESET"));
 
             Assert.Empty(Plant.Adapter.SendResetMessage((IEnumerable<ISNode>)null));
             Assert.True(Logged(PlantFixture.FRESH, "RESET"));
 
-            var upgrade = new ISNode[] { _f.Node(PlantFixture.AI) }.SendUpgradeMessage().Single();
+            var upgrade = new ISNode[] { Plant.Node(PlantFixture.AI) }.SendUpgradeMessage().Single();
             Assert.Equal(OPER_STATE.OK, upgrade.Result);
             Assert.True(Logged(PlantFixture.AI, "UPGRADE"));
         }
@@ -222,14 +220,14 @@ namespace AlviZo.Tests
         [Fact]
         public void FactoryDefault_OverUdp_AndOldFirmwareNeedsAnUpgradeWithoutCapture()
         {
-            var fresh = _f.Node(PlantFixture.FRESH);
+            var fresh = Plant.Node(PlantFixture.FRESH);
             Assert.Equal(OPER_STATE.OK, fresh.FactoryDefault().Result);
             Assert.True(Logged(PlantFixture.FRESH, "PACKET_UDP_FACTORY_DEFAULT"));
             Assert.Equal(OPER_STATE.OK, fresh.DiscoverByUnicast().Result);
             Assert.Equal(0, fresh.FirstLastFlag);
             Assert.Equal(Plant.Ip(46), fresh.StrIPAddr);
 
-            var oldAI = _f.Node(PlantFixture.OLD_AI);
+            var oldAI = Plant.Node(PlantFixture.OLD_AI);
             Assert.Equal(OPER_STATE.FW_UPGR_NEEDED, oldAI.FactoryDefault().Result);
 
             var results = new[] { fresh, oldAI }.FactoryDefault().ToDictionary(r => r.Node.NodeSerialNumber, r => r.Result);
@@ -240,25 +238,25 @@ namespace AlviZo.Tests
         [Fact]
         public void ReplaceAndAutoConfig_AreAnswered()
         {
-            var ai = _f.Node(PlantFixture.AI);
+            var ai = Plant.Node(PlantFixture.AI);
             Assert.Equal(OPER_STATE.OK, ai.Replace().Result);
             Assert.True(Logged(PlantFixture.AI, "PACKET_UDP_REPLACE"));
 
-            Assert.Equal(OPER_STATE.OK, ai.AutoConfigFromNodeTo(_f.Node(PlantFixture.ERSC), true, false).Result);
+            Assert.Equal(OPER_STATE.OK, ai.AutoConfigFromNodeTo(Plant.Node(PlantFixture.ERSC), true, false).Result);
             Assert.True(Logged(PlantFixture.AI, $"PACKET_UDP_AUTO_CONFIG to {PlantFixture.ERSC} fromLeft 1 toLeft 0"));
         }
 
         [Fact]
         public void GetLeftAndRightBuddies_ListsThePortsAndLinksTheKnownNodes()
         {
-            var ai = _f.Node(PlantFixture.AI);
+            var ai = Plant.Node(PlantFixture.AI);
             var left = new List<uint>();
             var right = new List<uint>();
             Assert.Equal(OPER_STATE.OK, ai.GetLeftAndRightBuddies(left, right).Result);
             Assert.Equal(new[] { PlantFixture.OLD_AI }, left);
             Assert.Equal(new[] { PlantFixture.ERSC, 999999u }, right);
-            Assert.Same(_f.Node(PlantFixture.OLD_AI), ai.LBuddy);
-            Assert.Same(_f.Node(PlantFixture.ERSC), ai.RBuddy);
+            Assert.Same(Plant.Node(PlantFixture.OLD_AI), ai.LBuddy);
+            Assert.Same(Plant.Node(PlantFixture.ERSC), ai.RBuddy);
             Assert.Equal(new[] { PlantFixture.OLD_AI, PlantFixture.ERSC }, ai.ListBuddies.Select(n => n.NodeSerialNumber));
         }
 

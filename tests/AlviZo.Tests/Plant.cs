@@ -85,11 +85,14 @@ namespace AlviZo.Tests
             return false;
         }
 
+        /// <summary>The adapter's node of that serial.</summary>
+        public static NodeLocal Node(uint serial) => Adapter.Nodes.Single(n => n.NodeSerialNumber == serial);
+
         /// <summary>Discovers and returns the adapter's node of that serial.</summary>
         public static NodeLocal Discovered(uint serial)
         {
             ISMaster.Current.Discover();
-            return Adapter.Nodes.Single(n => n.NodeSerialNumber == serial);
+            return Node(serial);
         }
 
         public void Dispose()

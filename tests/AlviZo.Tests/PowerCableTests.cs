@@ -18,8 +18,6 @@ namespace AlviZo.Tests
         private static ModuleSpec OnCable(uint gateway, uint serial, int host, double meters) =>
             new ModuleSpec { Serial = serial, Ip = Plant.Ip(host), Subtype = 0x61, Fw = new[] { 2, 1 }, Cable = gateway, Distance = meters };
 
-        private static ISNode Node(uint serial) => Plant.Adapter.Nodes.Single(n => n.NodeSerialNumber == serial);
-
         [Fact]
         public async Task PowerGatewayTopology_OrdersTheModulesByCableDistance()
         {
@@ -80,7 +78,7 @@ namespace AlviZo.Tests
         {
             using var plant = Plant.Start(Gateway(280301, 111, internalDelay: 1000), OnCable(280301, 280311, 112, 12.5), OnCable(280301, 280312, 113, 37));
             var gateway = Plant.Discovered(280301);
-            var modules = new[] { Node(280311), Node(280312) };
+            var modules = new[] { Plant.Node(280311), Plant.Node(280312) };
 
             var calibrated = await PowerCableTopology.CalibrateSingleOperations(new[] { gateway, modules[0] }, 500, 1000);
             Assert.All(calibrated, r => Assert.True(r.Success));
@@ -106,7 +104,7 @@ namespace AlviZo.Tests
         {
             using var plant = Plant.Start(Gateway(280401, 121), OnCable(280401, 280411, 122, 10));
             ISMaster.Current.Discover();
-            var module = Node(280411);
+            var module = Plant.Node(280411);
 
             module.EnableDisablePLCA_SingleOperation(true);
             Assert.True(plant.WaitFor(line => line == "280411 PLCA_ENABLE_DISABLE 0x8000"));
