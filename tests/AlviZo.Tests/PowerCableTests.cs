@@ -21,8 +21,8 @@ namespace AlviZo.Tests
         [Fact]
         public async Task PowerGatewayTopology_OrdersTheModulesByCableDistance()
         {
-            // Distances that the gateway's impulse steps (about 15 m at its reference delay) tell apart.
-            using var plant = Plant.Start(Gateway(280001, 81),
+            // A gateway delay other than the 80 ns reference, and distances that its impulse steps (about 13 m) tell apart.
+            using var plant = Plant.Start(Gateway(280001, 81, 90),
                 OnCable(280001, 280011, 82, 62), OnCable(280001, 280012, 83, 14), OnCable(280001, 280013, 84, 45), OnCable(280001, 280014, 85, 29));
             var gateway = Plant.Discovered(280001);
             var progress = new List<string>();
@@ -32,6 +32,7 @@ namespace AlviZo.Tests
 
             Assert.Equal(NetworkDevice.TopologyErrCode.OK, result);
             Assert.Equal(new uint[] { 280012, 280014, 280013, 280011 }, PowerCableTopology.GWTopologyPrоperties[gateway].Topology.Select(n => n.NodeSerialNumber));
+            Assert.Equal(90, PowerCableTopology.GWTopologyPrоperties[gateway].Delay);
             Assert.Equal("4/4 Finished!", progress.Last());
             Assert.Empty(status.Failures);
             Assert.False(status.WasCancelled);

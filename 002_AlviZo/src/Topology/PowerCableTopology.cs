@@ -202,7 +202,7 @@ namespace AlviZo.Topology
                         await device.DisableTx(gateway, ct);
 
                         // 3) Measure gateway delay
-                        var gwCal = await device.Calibrate(gateway, paramId, calibrationParams, ct);
+                        var gwCal = await device.Calibrate(gateway, paramId, calibrationParams, ct, withGW: true);
                         if (gwCal.HasValue)
                             gwProperties.Delay = (int)gwCal.Value;
 
