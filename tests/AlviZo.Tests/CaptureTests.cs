@@ -53,7 +53,7 @@ namespace AlviZo.Tests
 
             Assert.Equal(OPER_STATE.OK, first.SetFirstLast(1).Result);
             Assert.Equal(OPER_STATE.OK, first.ReadLockBits().Result);
-            Assert.Contains("290101 PACKET_SET_FIRST_LAST 1", plant.Lines);
+            Assert.True(plant.WaitFor(line => line == "290101 PACKET_SET_FIRST_LAST 1"));
             Assert.DoesNotContain(plant.Lines, line => line.StartsWith("290102 PACKET_SET_FIRST_LAST"));
         }
 
@@ -67,7 +67,7 @@ namespace AlviZo.Tests
             {
                 nodes = new NodeLocalPair(Plant.Discovered(290201), Plant.Node(290202));
                 Assert.Equal(OPER_STATE.OK, nodes.Old.FactoryDefault().Result);
-                Assert.Contains("290201 RAW PACKET_FACTORY_DEFAULT", plant.Lines);
+                Assert.True(plant.WaitFor(line => line == "290201 RAW PACKET_FACTORY_DEFAULT"));
                 Assert.Equal(OPER_STATE.OK, nodes.Old.DiscoverByUnicast().Result);
                 Assert.Equal(0, nodes.Old.FirstLastFlag);
             }

@@ -75,6 +75,9 @@ namespace AlviZo.Tests
             Assert.Equal(Plant.Ip(144), mover.StrIPAddr);
             Assert.Equal("255.255.255.0", mover.SubnetMask);
             Assert.True(Logged(PlantFixture.MOVER, $"PACKET_SET_IP_SERIAL {Plant.Ip(144)} 255.255.255.0"));
+            // The request goes out three times and the module answers each copy: the late answers
+            // pass before the next Set IP, which would otherwise take one of them for its own.
+            Thread.Sleep(100);
 
             var results = new ISNode[] { mover, Plant.Node(PlantFixture.LOCKER) }.ReorderIPs().ToList();
             Assert.All(results, r => Assert.Equal(OPER_STATE.OK, r.Result));

@@ -37,7 +37,7 @@ namespace AlviZo.Tests
             Assert.Empty(status.Failures);
             Assert.False(status.WasCancelled);
             Assert.Equal(4, Plant.Adapter.PowerCableModulesMap[gateway].Count());
-            Assert.Equal("280001 ENABLE_TX", plant.Lines.Last());
+            Assert.True(plant.WaitFor(_ => plant.Lines.Last() == "280001 ENABLE_TX"));
         }
 
         [Fact]
