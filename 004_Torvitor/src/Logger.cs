@@ -178,16 +178,16 @@ namespace Torvitor {
             // are kept.
             if (level < CurrentLogLevel) return;
             string logEntry = FormatLogEntry(level, message, callerName, filePath, lineNumber);
-            _logQueue.Add(logEntry);
+            // A Dispose on another thread may complete or dispose the queue after the check above.
+            try { _logQueue.Add(logEntry); } catch (InvalidOperationException) { }
         }
 
         /// <summary>
         /// ログキューからログを取得して、ファイルに保存する非同期タスク
         /// </summary>
         private async Task ProcessLogQueueAsync(){
-            // The loop keeps running until cancellation is requested and the queue is completed
-            // and empty.
-            while (!_cts.Token.IsCancellationRequested || !_logQueue.IsCompleted){
+            // The loop ends when cancellation is requested or the queue is completed and empty.
+            while (!_cts.Token.IsCancellationRequested && !_logQueue.IsCompleted){
                 try{
                     // Waits with no timeout; cancellation ends the wait by throwing, and the catch
                     // below handles it.
@@ -212,11 +212,11 @@ namespace Torvitor {
         /// </summary>
         public void Dispose(int max_flush_ms = 1000) {
             if (_disposed) return;
-            _disposed = true;
 
             // Queued before CompleteAdding, so this line can still be written if the flush
             // finishes in time.
             Info("Dispose Logger");
+            _disposed = true;
 
             //　これ以上ログを追加できないようにする
             _logQueue.CompleteAdding();

@@ -22,6 +22,7 @@ namespace Torvitor {
         object IEnumerator.Current => Current;
 
         public void Dispose(){ 
+            _inner.Dispose();
             // Exit must run on the thread that called Enter, or Monitor throws.
             Monitor.Exit(_lock); // ロックEXIT
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -51,6 +52,39 @@ namespace AlviZo.Tests
 
             Logger.InitDefaultMainLogger();
             Assert.NotSame(logger, Logger.MainLogger);
+        }
+
+        class SlowStream : Logger.ILogStream
+        {
+            public string ConsumeInitStr() => "init";
+            public Task AppendLine(string contents, CancellationToken cts) => Task.Delay(50, cts);
+        }
+
+        [Fact]
+        public void Dispose_WithNoFlushTime_ReturnsWhileLinesAreStillQueued()
+        {
+            Logger.InitMainLoggerFrom(new SlowStream());
+            var logger = Logger.MainLogger;
+            for (int i = 0; i < 20; i++)
+                logger.Error("queued line");
+
+            Assert.True(Task.Run(() => logger.Dispose(0)).Wait(5000));
+            Logger.InitDefaultMainLogger();
+        }
+
+        [Fact]
+        public void SafeEnumerator_DisposesTheEnumeratorItWraps()
+        {
+            bool cleanedUp = false;
+            IEnumerator<int> Numbers()
+            {
+                try { yield return 1; yield return 2; }
+                finally { cleanedUp = true; }
+            }
+
+            using (var enumerator = new SafeEnumerator<int>(Numbers(), new object()))
+                Assert.True(enumerator.MoveNext());
+            Assert.True(cleanedUp);
         }
 
         [Fact]
