@@ -50,21 +50,25 @@ namespace MelneTra
 
 				var error = Communicator.OpenRawCommunicator();
 
-				if (error == NetworkManagementErrorCode.NONE)
-					UsageHandles.Add(handle);
+				// A failed open takes its handle back, and the raw filter stays on only for the
+				// handles that remain.
+				if (error != NetworkManagementErrorCode.NONE)
+				{
+					UsageHandles.Remove(handle);
+					ShouldBeOpenedFlag = UsageHandles.Any();
+				}
 
 				return error;
 			}
 
 			public NetworkManagementErrorCode Close(Torvitor.UsageHandle handle)
 			{
-				// Any Close turns the raw filter off, even while other handles remain open.
-				ShouldBeOpenedFlag = false;
-
 				UsageHandles.Remove(handle);
 				if (UsageHandles.Any())
 					return NetworkManagementErrorCode.NONE;
-				
+
+				// Only the last handle's Close turns the raw filter off.
+				ShouldBeOpenedFlag = false;
 				return Communicator.CloseRawCommunicator();
 			}
 

@@ -79,6 +79,15 @@ namespace AlviZo.Tests
                 Assert.True(Plant.Adapter.IsRunning);
                 Assert.Equal(OPER_STATE.OK, nodes.Current.DiscoverByUnicast().Result);
             }
+
+            // Two raw users: the one that stays keeps the raw communicator open.
+            var raw = PcapService.Instance.GetRAWPCAPCommunicator(Plant.Adapter);
+            Assert.Equal(NetworkManagementErrorCode.NONE, raw.Open(out var first));
+            Assert.Equal(NetworkManagementErrorCode.NONE, raw.Open(out var second));
+            raw.Close(first);
+            Assert.True(raw.IsOpen);
+            raw.Close(second);
+            Assert.False(raw.IsOpen);
         }
 
         private record NodeLocalPair(AlviZo.Online.NodeLocal Old, AlviZo.Online.NodeLocal Current);
