@@ -184,7 +184,7 @@ namespace LanriLio
         {
             try
             {
-                var netshProc = Process.Start(new ProcessStartInfo("netsh")
+                using var netshProc = Process.Start(new ProcessStartInfo("netsh")
                 {
                     Arguments = command,
                     WindowStyle = ProcessWindowStyle.Hidden,
@@ -193,9 +193,9 @@ namespace LanriLio
                     RedirectStandardError = true,
                     RedirectStandardOutput = true
                 });
-                // WaitForExit returns false after 9 seconds. The result only means the process
-                // exited in time, not that netsh reported success.
-                bool success = netshProc.WaitForExit(9000);
+                // WaitForExit returns false after 9 seconds; a netsh that exits in time succeeds
+                // only with exit code 0.
+                bool success = netshProc.WaitForExit(9000) && netshProc.ExitCode == 0;
                 // Output is read only after the wait. A very large output could fill the pipe and
                 // stall netsh until the timeout. StandardError is redirected but never read.
                 string netshOutputResult = netshProc.StandardOutput.ReadToEnd();
@@ -263,10 +263,10 @@ namespace LanriLio
                 return false;
 
             var cmd = $"interface ipv4 set dnsservers name=\"{interfaceName}\" static {dns}";
-            // Index 0 leaves out the index argument, which lets the set command replace the list.
-            // Any other value places the server at that position in the list.
+            // Index 0 sets the list to this one server. Any other value adds the server at that
+            // position in the list, which only the add command takes.
             if (index != 0)
-                cmd += $" index={index}";
+                cmd = $"interface ipv4 add dnsservers name=\"{interfaceName}\" address={dns} index={index}";
 
             return NetshCmd(cmd);
         }
@@ -374,6 +374,14 @@ namespace LanriLio
                 // Make a second call to GetIpForwardTable to get the actual data we want.
                 iRetVal = GetIpForwardTable(ipforwardPtr, ref dwSize, true);
 
+                // A failed second call (the table grew since the size query) leaves the buffer
+                // unfilled, so nothing is read from it.
+                if (iRetVal != 0)
+                {
+                    Marshal.FreeHGlobal(ipforwardPtr);
+                    return false;
+                }
+
                 // The table has to be copied into managed rows before the buffer is freed, because
                 // every later check reads only ipfRowTable.
                 IPForwardTable ipfRowTable = ReadIPForwardTable(ipforwardPtr);
@@ -465,10 +473,10 @@ namespace LanriLio
 
                 if (retv != 0)
                 {
-                    // On failure the row is freed here, but routePtr still holds the freed
-                    // address. Callers must act on the false result and not call DeleteRoute with
-                    // it.
+                    // On failure the row is freed here and routePtr is cleared, so a caller's
+                    // DeleteRoute finds nothing to free again.
                     Marshal.FreeHGlobal(routePtr);
+                    routePtr = IntPtr.Zero;
                 }
 
                 return retv == 0;
