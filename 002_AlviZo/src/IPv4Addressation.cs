@@ -106,7 +106,8 @@ namespace AlviZo
         {
             IPAddrDwordLEndian = BitConverter.ToUInt32(ipInformation.Address.GetAddressBytes(), 0);
             MaskDwordLEndian = BitConverter.ToUInt32(ipInformation.IPv4Mask.GetAddressBytes(), 0);
-            GatewayDwordLEndian = IPAddrDwordLEndian | ~MaskDwordLEndian;
+            // The unicast address information holds no gateway, so none is set.
+            GatewayDwordLEndian = 0;
         }
 
         public IPv4Addressation(IPAddress ipAddr)

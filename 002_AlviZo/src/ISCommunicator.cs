@@ -653,7 +653,7 @@ namespace AlviZo
 			Action<byte[]> cb = (buffer) =>
 			{
 				const int RECORD_SIZE = 34;
-				if (buffer.Length <= 8 + RECORD_SIZE) return;
+				if (buffer.Length < 8 + RECORD_SIZE) return;
 
 				int idx = 8;
 				while (buffer.Length >= idx + RECORD_SIZE)

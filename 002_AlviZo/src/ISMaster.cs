@@ -500,7 +500,7 @@ namespace AlviZo
                 // even when discovery fails.
                 _AvailableDevices.Sort(delegate (NetworkDevice dev1, NetworkDevice dev2)
                 {
-                    return dev1 == null ? 1 : dev2 == null ? -1 : dev1.Nodes.Count != dev2.Nodes.Count ? (dev1.Nodes.Count > dev2.Nodes.Count ? -1 : 1) : String.Compare(dev1.Name, dev2.Name) > -1 ? -1 : 1;
+                    return dev1 == dev2 ? 0 : dev1 == null ? 1 : dev2 == null ? -1 : dev1.Nodes.Count != dev2.Nodes.Count ? (dev1.Nodes.Count > dev2.Nodes.Count ? -1 : 1) : String.Compare(dev1.Name, dev2.Name);
                 });
 
                 // Increases on every run, including failed ones, so callers can tell that a new

@@ -401,7 +401,7 @@ namespace AlviZo
                 return data;
             }
             if (operation == UDP_OPERATION.PACKET_LOCK_ERSC)
-                return MSG_UnlockERSC.ToArray();
+                return MSG_LockERSC.ToArray();
 
             if (operation is UDP_OPERATION.PACKET_GET_TOPOLOGY or UDP_OPERATION.PACKET_GET_NEIGHBORS)
             {
@@ -917,19 +917,19 @@ namespace AlviZo
             public static async System.Threading.Tasks.Task<uint> GetSessionIDAsync()
             {
                 await semaphore.WaitAsync();
-                ++SessionID;
+                var result = ++SessionID;
                 semaphore.Release();
 
-                return SessionID;
+                return result;
             }
 
             public static async System.Threading.Tasks.Task<ushort> GetTagsSessionIDAsync()
             {
                 await semaphore.WaitAsync();
-                ++TagsSessionID;
+                var result = ++TagsSessionID;
                 semaphore.Release();
 
-                return TagsSessionID;
+                return result;
             }
         }
 

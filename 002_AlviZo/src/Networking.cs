@@ -38,28 +38,29 @@ namespace AlviZo
             if (ip == "0.0.0.0")
                 return IPStatus.BadDestination;
 
-            // If the name cannot be parsed and DNS returns no addresses, iPAddress stays null and
-            // Send throws, which the general catch below turns into BadDestination.
-            IPAddress iPAddress;
-            if (!IPAddress.TryParse(ip, out iPAddress))
-            {
-                //in case the string is not an IP but a DNS name
-                IPHostEntry entry = Dns.GetHostEntry(ip);
-                if (entry != null && entry.AddressList != null && entry.AddressList.Length > 0)
-                {
-                    // Only the first address DNS returns is pinged, so a host that resolves to
-                    // several addresses is tested on one of them only.
-                    IPAddress.TryParse(entry.AddressList[0].ToString(), out iPAddress);
-                }
-            }
-
-            Ping ping = new Ping();
-
-            var pingOptions = new PingOptions();
-            pingOptions.DontFragment = false;
-
+            // If the name cannot be resolved, the lookup throws, and if DNS returns no addresses,
+            // iPAddress stays null and Send throws; the general catch below turns both into
+            // BadDestination.
             try
             {
+                IPAddress iPAddress;
+                if (!IPAddress.TryParse(ip, out iPAddress))
+                {
+                    //in case the string is not an IP but a DNS name
+                    IPHostEntry entry = Dns.GetHostEntry(ip);
+                    if (entry != null && entry.AddressList != null && entry.AddressList.Length > 0)
+                    {
+                        // Only the first address DNS returns is pinged, so a host that resolves to
+                        // several addresses is tested on one of them only.
+                        IPAddress.TryParse(entry.AddressList[0].ToString(), out iPAddress);
+                    }
+                }
+
+                using Ping ping = new Ping();
+
+                var pingOptions = new PingOptions();
+                pingOptions.DontFragment = false;
+
                 // The payload is 32 ASCII bytes. Any reply status, including TimedOut, is returned
                 // as is rather than thrown.
                 var reply = ping.Send(iPAddress, timeout, Encoding.ASCII.GetBytes(new string('a', 32)), pingOptions);

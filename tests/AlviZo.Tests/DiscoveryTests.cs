@@ -21,7 +21,16 @@ namespace AlviZo.Tests
             Assert.False(adapter.IsPCAP);
             Assert.Equal(Plant.Setting("LIB_ADDR").Split('/')[0], adapter.StrIPAddress);
             Assert.Contains(adapter.IPAddresses, addr => addr.StrIP == adapter.StrIPAddress);
+            Assert.Equal(0u, adapter.MainIPAddr.GatewayDword);
             Assert.Empty(ISMaster.Current.UnlinkedDevices);
+
+            // A socket opened again after a stop signal receives on a new thread.
+            var socket = new Services.SocketUDPCommunicator(adapter, adapter.MainIPAddr);
+            socket.Open();
+            socket.SignalStopReceiving();
+            socket.Open();
+            Assert.True(socket.IsRunning);
+            socket.Close();
 
             // A host route is asked for only outside the adapter's subnet.
             var neighbour = IPv4Addressation.FromBigEndian(adapter.MainIPAddr.IPAddrDword + 1);

@@ -30,7 +30,11 @@ namespace AlviZo.Tests
                     },
                 },
                 new ModuleSpec { Serial = OLD_AI, Ip = Plant.Ip(42), Subtype = 0x90, Fw = new[] { 105, 1 }, OldFirmware = true, LockBits = 0x10 },
-                new ModuleSpec { Serial = ERSC, Ip = Plant.Ip(43), Subtype = 0x01, Fw = new[] { 5, 8 } },
+                new ModuleSpec
+                {
+                    Serial = ERSC, Ip = Plant.Ip(43), Subtype = 0x01, Fw = new[] { 5, 8 },
+                    Functions = new object[] { new { Name = "Lift", Values = new ushort[] { 3, 1, 42, 0, 0, 1, 7 } } },
+                },
                 new ModuleSpec { Serial = MOVER, Ip = Plant.Ip(44), Subtype = 0x01, Fw = new[] { 5, 8 } },
                 new ModuleSpec { Serial = LOCKER, Ip = Plant.Ip(45), Subtype = 0x01, Fw = new[] { 5, 8 } },
                 new ModuleSpec { Serial = FRESH, Ip = Plant.Ip(46), Subtype = 0x01, Fw = new[] { 5, 8 }, FirstLast = 1, LockBits = 0x20 });
@@ -165,6 +169,7 @@ namespace AlviZo.Tests
                 new[] { functions[0].Type, functions[0].BitLen, functions[0].RegNumber, functions[0].BitOffset, functions[0].MinVal, functions[0].MaxVal, functions[0].CustomerID });
             Assert.Equal("Accel", functions[1].Name.TrimEnd('\0'));
             Assert.Equal(255, functions[1].MaxVal);
+            Assert.Equal("Lift", Plant.Node(PlantFixture.ERSC).ReadCustomFunctions().Single().Name.TrimEnd('\0'));
         }
 
         [Fact]
@@ -211,6 +216,7 @@ namespace AlviZo.Tests
             var mover = Plant.Node(PlantFixture.MOVER);
             Assert.Equal(OPER_STATE.OK, Plant.Adapter.SendResetMessage(new IModuleID[] { mover }).Single().Result);
             Assert.True(Logged(PlantFixture.MOVER, "RESET"));
+            Assert.True(ModuleID.From(mover).TheSameAs(mover));
 
             Assert.Empty(Plant.Adapter.SendResetMessage((IEnumerable<ISNode>)null));
             Assert.True(Logged(PlantFixture.FRESH, "RESET"));

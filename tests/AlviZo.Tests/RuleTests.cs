@@ -102,6 +102,7 @@ namespace AlviZo.Tests
         public void Networking_Ping_RefusesTheZeroAddressAndReachesLoopback()
         {
             Assert.Equal(IPStatus.BadDestination, Networking.Ping("0.0.0.0"));
+            Assert.Equal(IPStatus.BadDestination, Networking.Ping("no-such-module.invalid"));
             Assert.Equal(IPStatus.Success, Networking.Ping("127.0.0.1", 1000));
         }
 

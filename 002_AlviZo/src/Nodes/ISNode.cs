@@ -211,6 +211,8 @@ namespace AlviZo.Nodes
 
             // Byte 2 of the raw reply, not of the payload, holds the packet flags.
             PacketFlags = _buffer[2];
+
+            DiscoverBuffer = discoverBuffer;
         }
 
         protected ISNode(uint sn, uint ipaddrdword)

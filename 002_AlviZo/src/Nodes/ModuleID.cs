@@ -12,8 +12,7 @@ namespace AlviZo.Nodes {
         public uint IPAddrDwordLEndian => IPv4Address.IPAddrDwordLEndian;
 
         public ModuleID(uint ipAddrDword, uint serialNumber) {
-            // The constructor reads the address as little-endian, but From passes IPAddrDword, so
-            // the two entry points are given the address in different byte orders.
+            // The constructor reads the address as little-endian; From passes it in that order too.
             IPv4Address = IPv4Addressation.FromLittleEndian(ipAddrDword);
             NodeSerialNumber = serialNumber;
         }
@@ -26,7 +25,7 @@ namespace AlviZo.Nodes {
 
         public static IModuleID From(IModuleID other) {
             if (other == null) return null;
-            return new ModuleID(other.IPAddrDword, other.NodeSerialNumber);
+            return new ModuleID(other.IPAddrDwordLEndian, other.NodeSerialNumber);
         }
 
     }

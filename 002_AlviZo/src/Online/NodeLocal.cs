@@ -84,7 +84,7 @@ namespace AlviZo.Online {
 
             if (targetAdapter == null) {
                 Torvitor.Logger.MainLogger.Info("Adapter of " + FullDescription + " not found!");
-                System.Diagnostics.Debugger.Break();
+                if (System.Diagnostics.Debugger.IsAttached) System.Diagnostics.Debugger.Break();
             }
             return targetAdapter;
         }

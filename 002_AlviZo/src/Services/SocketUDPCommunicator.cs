@@ -195,13 +195,12 @@ namespace AlviZo.Services
 
 		private void StartReceiveThread()
 		{
-			// A live thread is reused; if it was asked to stop, wait up to 1 s for it, but no new
-			// thread is started in that case.
+			// A live thread is asked to stop and given up to 1 s to exit, then a new thread
+			// starts on the new socket.
 			if (RcvThr != null && RcvThr.IsAlive)
 			{
-				if (StopRcvFlag)
-					RcvThr.Join(1000);
-				return;
+				StopRcvFlag = true;
+				RcvThr.Join(1000);
 			}
 			// The flags are reset before the thread starts, so a stop signalled right after Open
 			// is not lost.

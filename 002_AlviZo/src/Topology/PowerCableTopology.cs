@@ -316,9 +316,13 @@ namespace AlviZo.Topology
 
                 lock (_topoLock)
                 {
-                    // The source is cleared under the lock so later cancel calls become no-ops.
-                    _topoCts?.Dispose();
-                    _topoCts = null;
+                    // This run's own source is cleared under the lock so later cancel calls become
+                    // no-ops; a source that a later run has put in its place stays.
+                    if (_topoCts?.Token == ct)
+                    {
+                        _topoCts.Dispose();
+                        _topoCts = null;
+                    }
                 }
             }
             return result;
@@ -713,7 +717,7 @@ namespace AlviZo.Topology
                     if (bucket.Count >= 2) break;
                     if (!bucket.Any(r => r.C == known))
                     {
-                        var res = device.MeasureLink(known, toPlace, pulses, paramVal, logPressure: 3);
+                        var res = device.MeasureLink(known, toPlace, pulses, paramVal, logPressure: 3, ct: ct);
                         if (!res.HasValue && !ct.IsCancellationRequested)
                             res = RecalibrateAndRetry(device, known, toPlace, pulses, paramVal, ct);
                         if (ct.IsCancellationRequested) return;
@@ -760,7 +764,7 @@ namespace AlviZo.Topology
                         {
                             if (futureToPlace == toPlace) continue;
                             if (ct.IsCancellationRequested) return;
-                            var resChain = device.MeasureLink(toPlace, futureToPlace, pulses, paramVal, logPressure: 5);
+                            var resChain = device.MeasureLink(toPlace, futureToPlace, pulses, paramVal, logPressure: 5, ct: ct);
                             if (ct.IsCancellationRequested) return;
                             if (resChain.HasValue)
                             {

@@ -25,8 +25,8 @@ namespace AlviZo.Topology
 
 			nodesToProcess.RemoveAll(item => item.IsLinkedToPC);
 
-			// Several PC-linked nodes: a buddy shared by two of them, not itself linked to the PC,
-			// is promoted to a root too; this repeats until a pass adds nothing.
+			// Several PC-linked nodes: a buddy shared by two of them, not itself linked to the PC
+			// nor promoted already, is promoted to a root too; this repeats until a pass adds nothing.
 			if (linkedToPC.Count() > 1)
 			{
 				int linkedCountOld;
@@ -37,7 +37,7 @@ namespace AlviZo.Topology
 					{
 						for (int indexBuddy = indexMain + 1; indexBuddy < linkedToPC.Count(); indexBuddy++)
 						{
-							var buddies = linkedToPC.ElementAt(indexMain).ListBuddies.Where(item => !item.IsLinkedToPC && linkedToPC.ElementAt(indexBuddy).ListBuddies.Contains(item));
+							var buddies = linkedToPC.ElementAt(indexMain).ListBuddies.Where(item => !item.IsLinkedToPC && !linkedToPC.Contains(item) && linkedToPC.ElementAt(indexBuddy).ListBuddies.Contains(item));
 							if (buddies.Any())
 							{
 								// The list grows while it is being scanned, so both loops break
