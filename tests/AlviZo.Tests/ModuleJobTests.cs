@@ -169,6 +169,8 @@ namespace AlviZo.Tests
                 new[] { functions[0].Type, functions[0].BitLen, functions[0].RegNumber, functions[0].BitOffset, functions[0].MinVal, functions[0].MaxVal, functions[0].CustomerID });
             Assert.Equal("Accel", functions[1].Name.TrimEnd('\0'));
             Assert.Equal(255, functions[1].MaxVal);
+            // The request goes out twice; the AI's late second answer must pass before the next one.
+            Thread.Sleep(100);
             Assert.Equal("Lift", Plant.Node(PlantFixture.ERSC).ReadCustomFunctions().Single().Name.TrimEnd('\0'));
         }
 
