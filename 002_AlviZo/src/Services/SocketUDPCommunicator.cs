@@ -199,7 +199,7 @@ namespace AlviZo.Services
 			// starts on the new socket.
 			if (RcvThr != null && RcvThr.IsAlive)
 			{
-				StopRcvFlag = true;
+				SignalStopReceiving();
 				RcvThr.Join(1000);
 			}
 			// The flags are reset before the thread starts, so a stop signalled right after Open
