@@ -7,10 +7,10 @@ using System.Diagnostics;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 
-/// <summary>
-/// どんどんログがたまるので1つの関数を実行し終わったらLoggerをflushしてください
-/// </summary>
 namespace Torvitor {
+    /// <summary>
+    /// どんどんログがたまるので1つの関数を実行し終わったらLoggerをflushしてください
+    /// </summary>
     public class Logger {
         /// <summary>
         /// A Logger always sends each line through this interface; ConsumeInitStr is read once,
@@ -19,7 +19,7 @@ namespace Torvitor {
         public interface ILogStream {
             string ConsumeInitStr();
 
-            Task AppendLine(string contents, CancellationToken cts);
+            Task AppendLine(string contents, CancellationToken ct);
         }
 
         public class FileLogStream: ILogStream {
@@ -31,8 +31,8 @@ namespace Torvitor {
             // 8MB = 8 MB × 1024 KB/MB × 1024 バイト/KB = 8388608
             private static readonly uint MAX_FILE_SIZE = 8 * 1024 * 1024;
 
-            public FileLogStream(string _logDirectory){
-                this._logDirectory = _logDirectory;
+            public FileLogStream(string logDirectory){
+                _logDirectory = logDirectory;
                 try{
                     // If the process name cannot be read, a fixed base name is used and the
                     // exception text goes into the first log line instead.
@@ -55,7 +55,7 @@ namespace Torvitor {
                 return temp;
             }
 
-            public async Task AppendLine(string contents, CancellationToken cts){
+            public async Task AppendLine(string contents, CancellationToken ct){
                 // Runs before every write, so a file may pass 8 MB by at most one entry before it
                 // is rotated.
                 RotateLogIfNeeded();
@@ -63,7 +63,7 @@ namespace Torvitor {
                 // The file is opened per line and shared for reading, so other programs can read
                 // the log between writes.
                 using (var streamWriter = new FileStream(_logFilePath, FileMode.Append, FileAccess.Write, FileShare.Read, bufferSize: 4096, useAsync: true)){
-                    await streamWriter.WriteAsync(encodedText, 0, encodedText.Length, cts).ConfigureAwait(continueOnCapturedContext: false);
+                    await streamWriter.WriteAsync(encodedText, 0, encodedText.Length, ct).ConfigureAwait(continueOnCapturedContext: false);
                 }
             }
 
@@ -155,7 +155,7 @@ namespace Torvitor {
         }
 
         // インスタンス化を禁止
-        private Logger(string _logDirectory) : this(new FileLogStream(_logDirectory)){}
+        private Logger(string logDirectory) : this(new FileLogStream(logDirectory)){}
 
         private Logger(ILogStream stream){
             this._stream = stream;

@@ -16,7 +16,7 @@ namespace AlviZo.Tests
         {
             public readonly ConcurrentQueue<string> Lines = new ConcurrentQueue<string>();
             public string ConsumeInitStr() => "init";
-            public Task AppendLine(string contents, CancellationToken cts)
+            public Task AppendLine(string contents, CancellationToken ct)
             {
                 Lines.Enqueue(contents);
                 return Task.CompletedTask;
@@ -57,7 +57,7 @@ namespace AlviZo.Tests
         class SlowStream : Logger.ILogStream
         {
             public string ConsumeInitStr() => "init";
-            public Task AppendLine(string contents, CancellationToken cts) => Task.Delay(50, cts);
+            public Task AppendLine(string contents, CancellationToken ct) => Task.Delay(50, ct);
         }
 
         [Fact]
