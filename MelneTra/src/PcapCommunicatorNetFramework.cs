@@ -415,7 +415,7 @@ namespace MelneTra
 						// data after the next ReceivePacket call reuses that buffer.
 						var data = packet.Buffer.AsSpan(42).ToArray();
 
-						((ISCommunicator)NetworkDevice).ProcessRcvUDPBuffer(data, ipv4, srcPort, dstPort, macAddrSrc);
+						NetworkDevice.ProcessRcvUDPBuffer(data, ipv4, srcPort, dstPort, macAddrSrc);
 					}
 					else
 					{

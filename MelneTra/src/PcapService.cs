@@ -223,7 +223,7 @@ namespace MelneTra
 
             if(pcapDevice == null)
             {
-                MainLogger.Info($"Get raw devices on create communicator { ((ISCommunicator)device).FullDescription } => device not found!");
+                MainLogger.Info($"Get raw devices on create communicator { device.FullDescription } => device not found!");
                 return null;
             }
 
