@@ -360,7 +360,7 @@ namespace LanriLio
 
             try
             {
-                // Retreive the IP forward table
+                // Retrieve the IP forward table
                 int iRetVal = 0;
                 int dwSize = 0;
 
@@ -458,9 +458,9 @@ namespace LanriLio
 
                     dwForwardMetric1 = metricValue, // ; metric
 
-                    dwForwardType = Convert.ToUInt32(3), // ; route type (ROUTE_TYPE_INDIRECT)
-                    dwForwardProto = Convert.ToUInt32(3), // route proto (3 - MIB_IPPROTO_NETMGMT)
-                    dwForwardAge = Convert.ToUInt32(0),
+                    dwForwardType = 3, // ; route type (ROUTE_TYPE_INDIRECT)
+                    dwForwardProto = 3, // route proto (3 - MIB_IPPROTO_NETMGMT)
+                    dwForwardAge = 0,
                 };
 
                 // On success, ownership of this unmanaged row passes to the caller, who must hand
@@ -768,9 +768,6 @@ namespace LanriLio
                                         {
                                             try
                                             {
-                                                _ = (string[])moReturn["IPAddress"];
-                                                _ = (string[])moReturn["IPSubnet"];
-
                                                 foreach (var addedIP in device.AddedIPAddresses)
                                                 {
                                                     // The added addresses are taken out of the tracked
