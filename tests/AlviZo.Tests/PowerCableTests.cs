@@ -31,8 +31,8 @@ namespace AlviZo.Tests
             var result = await PowerCableTopology.PowerGatewayTopology(gateway, (done, total, text, _) => progress.Add($"{done}/{total} {text}"), status);
 
             Assert.Equal(NetworkDevice.TopologyErrCode.OK, result);
-            Assert.Equal(new uint[] { 280012, 280014, 280013, 280011 }, PowerCableTopology.GWTopologyPrоperties[gateway].Topology.Select(n => n.NodeSerialNumber));
-            Assert.Equal(90, PowerCableTopology.GWTopologyPrоperties[gateway].Delay);
+            Assert.Equal(new uint[] { 280012, 280014, 280013, 280011 }, PowerCableTopology.GWTopologyProperties[gateway].Topology.Select(n => n.NodeSerialNumber));
+            Assert.Equal(90, PowerCableTopology.GWTopologyProperties[gateway].Delay);
             Assert.Equal("4/4 Finished!", progress.Last());
             Assert.Empty(status.Failures);
             Assert.False(status.WasCancelled);
@@ -52,7 +52,7 @@ namespace AlviZo.Tests
             var result = await PowerCableTopology.PowerGatewayTopology(gateway, null, status);
 
             Assert.Equal(NetworkDevice.TopologyErrCode.FAILED, result);
-            Assert.Null(PowerCableTopology.GWTopologyPrоperties[gateway]);
+            Assert.Null(PowerCableTopology.GWTopologyProperties[gateway]);
             var failure = status.Failures.Single(f => f.Step == "Placing modules");
             Assert.Equal($"{mute.Ip} (SN280112)", failure.Module);
             Assert.Equal(280101u, failure.GatewaySerial);
@@ -84,7 +84,7 @@ namespace AlviZo.Tests
             var calibrated = await PowerCableTopology.CalibrateSingleOperations(new[] { gateway, modules[0] }, 500, 1000);
             Assert.All(calibrated, r => Assert.True(r.Success));
             Assert.Equal(1000u, calibrated[0].InternalDelay);
-            Assert.Equal(1000, PowerCableTopology.GWTopologyPrоperties[gateway].Delay);
+            Assert.Equal(1000, PowerCableTopology.GWTopologyProperties[gateway].Delay);
 
             var set = await PowerCableTopology.SetParamSingleOperations(modules, 500, 1000);
             Assert.All(set, r => Assert.True(r.Success));

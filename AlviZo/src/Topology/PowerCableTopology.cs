@@ -46,7 +46,7 @@ namespace AlviZo.Topology
         public static Stopwatch MeasureSW = new Stopwatch();
 
         // Gateway -> measured topology properties (ordered modules and gateway delay)
-        public static readonly ConcurrentDictionary<ISNode, GatewayTopologyProperties> GWTopologyPrоperties = new ConcurrentDictionary<ISNode, GatewayTopologyProperties>();
+        public static readonly ConcurrentDictionary<ISNode, GatewayTopologyProperties> GWTopologyProperties = new ConcurrentDictionary<ISNode, GatewayTopologyProperties>();
 
         // --- Global cancellation support ---
         private static CancellationTokenSource _topoCts;
@@ -171,7 +171,7 @@ namespace AlviZo.Topology
                 if (allModules.Count == 0)
                 {
                     TopologyStatus.Fail("Discovering modules", gateway, "no modules were found on this gateway");
-                    GWTopologyPrоperties[gateway] = new GatewayTopologyProperties(); // set empty topology
+                    GWTopologyProperties[gateway] = new GatewayTopologyProperties(); // set empty topology
                     result = NetworkDevice.TopologyErrCode.FAILED;
                 }
                 else
@@ -193,7 +193,7 @@ namespace AlviZo.Topology
 
                     // Stored before measuring so observers see this gateway with an empty list
                     // while the run is in progress.
-                    GWTopologyPrоperties[gateway] = gwProperties; // set early to update UI with empty list
+                    GWTopologyProperties[gateway] = gwProperties; // set early to update UI with empty list
 
                     if (ct.IsCancellationRequested) { result = NetworkDevice.TopologyErrCode.CANCELED; }
                     else
@@ -281,7 +281,7 @@ namespace AlviZo.Topology
                                 unplaced.ForEach(m => TopologyStatus.Fail("Placing modules", m, "could not be measured, so its position is unknown"));
 
                                 // remove the value from dictionary
-                                GWTopologyPrоperties[gateway] = null;
+                                GWTopologyProperties[gateway] = null;
                                 result = ct.IsCancellationRequested ? NetworkDevice.TopologyErrCode.CANCELED : NetworkDevice.TopologyErrCode.FAILED;
                             }
                             else
@@ -300,7 +300,7 @@ namespace AlviZo.Topology
                     MainLogger.Error($"PowerGatewayTopology failed for gateway {gateway?.NodeSerialNumber}: {ex}");
                     TopologyStatus.Fail("Topology", gateway, $"unexpected error: {ex.Message}");
                 }
-                GWTopologyPrоperties[gateway] = null; // remove the value from dictionary
+                GWTopologyProperties[gateway] = null; // remove the value from dictionary
                 result = ct.IsCancellationRequested ? NetworkDevice.TopologyErrCode.CANCELED : NetworkDevice.TopologyErrCode.FAILED;
             }
             finally
@@ -361,7 +361,7 @@ namespace AlviZo.Topology
                 {
                     // A successful calibration stores the delay per node. A null entry left by a
                     // failed run is replaced with a new one.
-                    GWTopologyPrоperties.AddOrUpdate(node,
+                    GWTopologyProperties.AddOrUpdate(node,
                         _ => new GatewayTopologyProperties { Delay = (int)result.internalDelay.Value },
                         (_, existing) =>
                         {
@@ -462,7 +462,7 @@ namespace AlviZo.Topology
             {
                 // A missing entry, a null entry (failed runs store null), or a non-positive delay
                 // all fall back to the reference delay.
-                int internalDelay = GWTopologyPrоperties.TryGetValue(referenceModule, out var properties) ? properties?.Delay ?? 0 : 0;
+                int internalDelay = GWTopologyProperties.TryGetValue(referenceModule, out var properties) ? properties?.Delay ?? 0 : 0;
                 return ConvertImpulsesToMetersMicrochip(impulses, internalDelay > 0 ? (uint?)internalDelay : null);
             }
             return ConvertImpulsesToMeters(impulses, pulsesCount);
