@@ -398,13 +398,13 @@ namespace AlviZo
 
 		private IEnumerable<ISNodeOperResult> ReadLockBits(IEnumerable<ISNode> modules, bool firstTry = true)
 		{
-			int lockbits_oper = firstTry ? 0x74 : 0x72;
-			var outgoingRcvCode = (UDP_OPERATION)(firstTry ? 0x75 : 0x73);
+			var lockbits_oper = firstTry ? UDP_OPERATION.PACKET_READ_LOCK_BITS : UDP_OPERATION.PACKET_READ_LOCK_BITS_OLD;
+			var expectedRcvCode = firstTry ? UDP_OPERATION.PACKET_READ_LOCK_BITS_RESPONSE : UDP_OPERATION.PACKET_READ_LOCK_BITS_RESPONSE_OLD;
 			int moduleCount = modules.Count();
 			int timeout = moduleCount > 1 ? 1200 : OPER_TIMEOUT;
 			int maxSendCount = moduleCount > 1 ? 1 : 3;
 
-			UdpRequest? data = ISMessages.BuildUDPRequest((UDP_OPERATION)lockbits_oper);
+			UdpRequest? data = ISMessages.BuildUDPRequest(lockbits_oper);
 			if (data == null) return modules.Select(m => new ISNodeOperResult(m, OPER_STATE.REQUEST_CREATION_FAILED));
 			data.WaitForMultipleAnswers = true;
 
@@ -416,11 +416,11 @@ namespace AlviZo
 					return;
 				}
 
-				if (buffer[0] == 0x75)
+				if (buffer[0] == (byte)UDP_OPERATION.PACKET_READ_LOCK_BITS_RESPONSE)
 				{
 					module.LockBits = buffer[12] | buffer[13] | buffer[14] | buffer[15];
 				}
-				else if (buffer[0] == 0x73)
+				else if (buffer[0] == (byte)UDP_OPERATION.PACKET_READ_LOCK_BITS_RESPONSE_OLD)
 				{
 					if ((buffer[15] & 0x01) == 0x01)
 						module.LockBits |= (0x10);
@@ -430,7 +430,7 @@ namespace AlviZo
 				else { /* unexpected response */ }
 			};
 
-			MultipleModulesSendUdpMsgData msgData = new(outgoingRcvCode, modules, data, maxSendCount, timeout, onRcvd)
+			MultipleModulesSendUdpMsgData msgData = new(expectedRcvCode, modules, data, maxSendCount, timeout, onRcvd)
 			{
 				ModulesPCAPNeeded = modules.Where(item => item.HasDuplicatedIPOnPCEndpoint).ToList(),
 			};
@@ -633,7 +633,7 @@ namespace AlviZo
 				module.ProfinetName = name;
 			};
 
-			ModuleSendUdpMsgData msgData = new(UDP_OPERATION.PACKET_UDP_GET_PROCESS_DATA_RESP, new byte[] { 0x99 }, module, request, 1, OPER_TIMEOUT, cb);
+			ModuleSendUdpMsgData msgData = new(UDP_OPERATION.PACKET_UDP_GET_PROCESS_DATA_RESP, new byte[] { (byte)UDP_OPERATION.PACKET_UDP_GET_PROFINET_NAME_RESP }, module, request, 1, OPER_TIMEOUT, cb);
 			if (!DoOperation(msgData))
 			{
 				module.ProfinetName = "N/A";
@@ -874,7 +874,7 @@ namespace AlviZo
 			//Notes: The 7500 code responds to the flash read flash request only over UDP
 			UdpRequest data = new(ISMessages.MSG_BroadcastGetFlashRequest.ToArray(), 0, UDP_OPERATION.NONE)
 			{
-				DstPort = 55557,
+				DstPort = ISMessages.FLASH_REGISTERS_NODE_PORT,
 				ExpectedRemoteIP = node.IPAddr
 			};
 
@@ -1018,7 +1018,7 @@ namespace AlviZo
 
 						Action<byte[]> cb = (buffer) =>
 						{
-							if (buffer == null || buffer.Length < 12 || buffer[0] != 0x12 || buffer[1] != 0x54)
+							if (buffer == null || buffer.Length < 12 || buffer[0] != ISMessages.IS_PROTOCOL_BYTE1 || buffer[1] != ISMessages.IS_PROTOCOL_ANSWER_BYTE2)
 							{
 								Logger.MainLogger.Info($"[{strOper}] {module.ToStringIdentity()} Invalid rcv buffer.");
 								return;
@@ -1115,7 +1115,7 @@ namespace AlviZo
 
 			Action<byte[]> cb = (buffer) =>
 			{
-				if (buffer == null || buffer.Length < 12 || buffer[0] != 0x12 || buffer[1] != 0x54)
+				if (buffer == null || buffer.Length < 12 || buffer[0] != ISMessages.IS_PROTOCOL_BYTE1 || buffer[1] != ISMessages.IS_PROTOCOL_ANSWER_BYTE2)
 				{
 					Logger.MainLogger.Info($"[{strOper}] {module.ToStringIdentity()} Invalid rcv buffer.");
 					return;
@@ -1286,7 +1286,7 @@ namespace AlviZo
 
 				Action<byte[]> cb = (buffer) =>
 				{
-					if (buffer == null || buffer.Length < 12 || buffer[0] != 0x12 || buffer[1] != 0x54)
+					if (buffer == null || buffer.Length < 12 || buffer[0] != ISMessages.IS_PROTOCOL_BYTE1 || buffer[1] != ISMessages.IS_PROTOCOL_ANSWER_BYTE2)
 					{
 						Logger.MainLogger.Info($"[Calibrate] {module.ToStringIdentity()} Invalid rcv buffer.");
 						return;
@@ -1393,7 +1393,7 @@ namespace AlviZo
 
 					Action<byte[]> cb = (buffer) =>
 					{
-						if (buffer == null || buffer.Length < 12 || buffer[0] != 0x12 || buffer[1] != 0x54) return;
+						if (buffer == null || buffer.Length < 12 || buffer[0] != ISMessages.IS_PROTOCOL_BYTE1 || buffer[1] != ISMessages.IS_PROTOCOL_ANSWER_BYTE2) return;
 
 						ushort dataLen = (ushort)((buffer[10] | (buffer[11] << 8)) & 0x7ff);
 						int moduleCount = dataLen / 4;
@@ -1530,7 +1530,7 @@ namespace AlviZo
 
 			Action<byte[]> cb = (buffer) =>
 			{
-				if (buffer == null || buffer.Length < 12 || buffer[0] != 0x12 || buffer[1] != 0x54) return;
+				if (buffer == null || buffer.Length < 12 || buffer[0] != ISMessages.IS_PROTOCOL_BYTE1 || buffer[1] != ISMessages.IS_PROTOCOL_ANSWER_BYTE2) return;
 				ushort dataLen = (ushort)((buffer[10] | (buffer[11] << 8)) & 0x7ff);
 				if (12 + dataLen > buffer.Length) return;
 
@@ -1648,7 +1648,7 @@ namespace AlviZo
 				bool isReceived = false;
 				Action<byte[]> cb = (buffer) =>
 				{
-					if (buffer == null || buffer.Length < 12 || buffer[0] != 0x12 || buffer[1] != 0x54)
+					if (buffer == null || buffer.Length < 12 || buffer[0] != ISMessages.IS_PROTOCOL_BYTE1 || buffer[1] != ISMessages.IS_PROTOCOL_ANSWER_BYTE2)
 					{
 						Logger.MainLogger.Info($"[PLCA] {module.ToStringIdentity()} invalid response.");
 						return;
@@ -1794,13 +1794,13 @@ namespace AlviZo
 		public void ProcessRcvUDPBuffer(byte[] dataBuffer, IPAddress ipRemote, int srcPort, int dstPort, PhysicalAddress? srcMACAddr = null)
 		{
 			// for debug..
-			if (srcPort == 55550 && dstPort == 55550)
+			if (srcPort == ISMessages.UDP_DEBUG_PORT && dstPort == ISMessages.UDP_DEBUG_PORT)
 			{
 				ProcessUDPDebug?.Invoke(dataBuffer, ipRemote, srcPort, dstPort, srcMACAddr);
 			}
 
 			//0x57 process data read packet
-			if (srcPort == 55557)
+			if (srcPort == ISMessages.FLASH_REGISTERS_NODE_PORT)
 			{
 				UdpRequest? srcPortUDPReq = UdpRequests.LastOrDefault(item
 					=> item.IsSent
@@ -1814,8 +1814,8 @@ namespace AlviZo
 				}
 			}
 
-			//18,84 is packet header defined for working with new protocol
-			if (dataBuffer[0] == 18 && dataBuffer[1] == 84)
+			//answer header of the new protocol
+			if (dataBuffer[0] == ISMessages.IS_PROTOCOL_BYTE1 && dataBuffer[1] == ISMessages.IS_PROTOCOL_ANSWER_BYTE2)
 			{
 				ushort requestID = BitConverter.ToUInt16(dataBuffer, 2);
 				UdpRequest? udpRequest = UdpRequests.FirstOrDefault(req => requestID == req.SessionID);

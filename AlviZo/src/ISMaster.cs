@@ -437,7 +437,7 @@ namespace AlviZo
 
             if (PreferPCAP)
             {
-                var res = PcapMaster?.CreateUDPPCAPCommunicator(dev, result, 55550);
+                var res = PcapMaster?.CreateUDPPCAPCommunicator(dev, result, ISMessages.UDP_DEBUG_PORT);
                 if (res != null)
                 {
                     MainLogger.Info("Use PCAP for UDP Debug on " + dev.FullDescription + "!");
@@ -446,7 +446,7 @@ namespace AlviZo
 
             }
 
-            return new SocketUDPCommunicator(dev, result, 55550);
+            return new SocketUDPCommunicator(dev, result, ISMessages.UDP_DEBUG_PORT);
         }
 
         public void OnClosing()

@@ -109,9 +109,9 @@ namespace AlviZo
                 MainLogger.Info($@"FAIL! {RcvEndPoint} {this.StrRcvCodeHex} received 0 bytes!");
                 return false;
             }
-            // A reply starting 0x12 0x54 is accepted by the code check below without comparing its
-            // first byte to RcvCode.
-            bool isCLogix = rcvUdpPacket.UdpPacket.Buffer.Length >= 2 && rcvUdpPacket.UdpPacket.Buffer[0] == 0x12 && rcvUdpPacket.UdpPacket.Buffer[1] == 0x54;
+            // A reply with the newer-protocol answer header is accepted by the code check below
+            // without comparing its first byte to RcvCode.
+            bool isCLogix = rcvUdpPacket.UdpPacket.Buffer.Length >= 2 && rcvUdpPacket.UdpPacket.Buffer[0] == ISMessages.IS_PROTOCOL_BYTE1 && rcvUdpPacket.UdpPacket.Buffer[1] == ISMessages.IS_PROTOCOL_ANSWER_BYTE2;
             if (this.UdpRequest.IsCLogixTagRequest)
             {
                 if (this.UdpRequest.Data == null || this.UdpRequest.Data.Length < 2)

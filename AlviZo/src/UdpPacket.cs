@@ -58,7 +58,7 @@ namespace AlviZo
     {
 
         public ushort SrcPort;
-        public ushort DstPort = 55555;
+        public ushort DstPort = ISMessages.IS_MSG_PORT;
 
         internal System.Net.IPAddress ExpectedRemoteIP = null;
 

@@ -572,7 +572,7 @@ namespace AlviZo.Nodes
                         int hallFrequency1 = (int)motorType.HallFrequency;
                         int hallFreq = (int)hallFrequency;
                         // A Hall frequency of 625 matches every preset.
-                        if (hallFrequency1 == hallFreq || hallFrequency == (ushort)625)
+                        if (hallFrequency1 == hallFreq || hallFrequency == HALL_FREQUENCY_16)
                         {
                             int startCurrent1 = (int)motorType.StartCurrent;
                             int startCurrent2 = (int)startCurrent;
@@ -614,7 +614,7 @@ namespace AlviZo.Nodes
                         {
                             int hallFrequency1 = (int)motorType.HallFrequency;
                             int hallFreq = (int)hallFrequency;
-                            if (hallFrequency1 == hallFreq || hallFrequency == (ushort)625)
+                            if (hallFrequency1 == hallFreq || hallFrequency == HALL_FREQUENCY_16)
                             {
                                 int startCurrent1 = (int)motorType.StartCurrent;
                                 int startCurrent2 = startCurrent;

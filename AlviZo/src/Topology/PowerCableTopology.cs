@@ -149,7 +149,7 @@ namespace AlviZo.Topology
                 return NetworkDevice.TopologyErrCode.FAILED;
             }
 
-            ushort paramId = 0x1001, pulses = 3000;
+            ushort paramId = PWGW_PARAM_ID, pulses = 3000;
             var calibrationParams = PWGW_CALIBRATE_PARAMS;
 
             NetworkDevice.TopologyErrCode result;
@@ -356,7 +356,7 @@ namespace AlviZo.Topology
                 if (ct.IsCancellationRequested) break;
                 var device = node.GetBestPCEndpoint();
                 if (device == null) { results.Add(new SingleOperationResult { Node = node, Success = false, Message = "Device not found." }); continue; }
-                var result = await device.CalibrateSingle(node, 0x1001, paramVal, ct);
+                var result = await device.CalibrateSingle(node, PWGW_PARAM_ID, paramVal, ct);
                 if (result.success && result.internalDelay.HasValue)
                 {
                     // A successful calibration stores the delay per node. A null entry left by a
@@ -386,7 +386,7 @@ namespace AlviZo.Topology
                 if (ct.IsCancellationRequested) break;
                 var device = node.GetBestPCEndpoint();
                 if (device == null) { results.Add(new SingleOperationResult { Node = node, Success = false, Message = "Device not found." }); continue; }
-                bool success = await Task.Run(() => device.SetParam_SingleOperation(node, 0x1001, paramVal), ct);
+                bool success = await Task.Run(() => device.SetParam_SingleOperation(node, PWGW_PARAM_ID, paramVal), ct);
                 results.Add(new SingleOperationResult { Node = node, Success = success, Message = success ? "Param set." : "Set param failed." });
             }
             return results;
@@ -660,8 +660,8 @@ namespace AlviZo.Topology
         {
             // Both endpoints are recalibrated with the default parameters before the single retry,
             // whatever paramVal the phase is using.
-            var calKnown = device.CalibrateSingle(known, 0x1001, PWGW_CALIBRATE_PARAMS, ct).GetAwaiter().GetResult();
-            var calNew = device.CalibrateSingle(toPlace, 0x1001, PWGW_CALIBRATE_PARAMS, ct).GetAwaiter().GetResult();
+            var calKnown = device.CalibrateSingle(known, PWGW_PARAM_ID, PWGW_CALIBRATE_PARAMS, ct).GetAwaiter().GetResult();
+            var calNew = device.CalibrateSingle(toPlace, PWGW_PARAM_ID, PWGW_CALIBRATE_PARAMS, ct).GetAwaiter().GetResult();
             if (ct.IsCancellationRequested) return null;
 
             var res = device.MeasureLink(known, toPlace, pulses, paramVal, logPressure: 1, ct: ct);
