@@ -350,20 +350,20 @@ namespace AlviZo
 		{
 			byte[] lock_unlock_msg = new_lock_state ? ISMessages.MSG_LockERSC : ISMessages.MSG_UnlockERSC;
 
-			var miscvar = modules ?? NodesOnEP;
+			var targets = modules ?? NodesOnEP;
 
 			if (modules == null && !IsVPN)
 				SendRequest(Networking.BROADCAST, UdpRequest.FireAndForgetRequest(lock_unlock_msg), 1);
 			else
 			{
-				if (!miscvar.Any()) return Enumerable.Empty<ISNodeOperResult>();
+				if (!targets.Any()) return Enumerable.Empty<ISNodeOperResult>();
 
-				foreach (ISNode module in miscvar) SendRequest(module, UdpRequest.FireAndForgetRequest(lock_unlock_msg), 1); //1 fire and forget packet
+				foreach (ISNode module in targets) SendRequest(module, UdpRequest.FireAndForgetRequest(lock_unlock_msg), 1); //1 fire and forget packet
 			}
 
 			Thread.Sleep(3000);
 
-			return DiscoverByUnicast(miscvar).Select(msg => GetResult(msg, msg_check => (msg_check.Module!.PacketFlags & 0x80) == (new_lock_state ? 0x80 : 0)) /*PacketFlags bit 7 contains the info about the lock state*/);
+			return DiscoverByUnicast(targets).Select(msg => GetResult(msg, msg_check => (msg_check.Module!.PacketFlags & 0x80) == (new_lock_state ? 0x80 : 0)) /*PacketFlags bit 7 contains the info about the lock state*/);
 		}
 
 		internal IEnumerable<ISNodeOperResult> ReadLockBits(IEnumerable<ISNode> nodes)

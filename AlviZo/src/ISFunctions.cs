@@ -79,8 +79,8 @@ namespace AlviZo {
         public static ISNodeOperResult Replace(this NodeLocal node) {
             return node.ApplyOper(adapter => adapter.Replace(node));
         }
-        public static ISNodeOperResult GetLeftAndRightBuddies(this NodeLocal node, List<uint> arrlBuddies, List<uint> arrRBuddies) {
-            return node.ApplyOper(adapter => adapter.GetLeftAndRightBuddies(node, arrlBuddies, arrRBuddies));
+        public static ISNodeOperResult GetLeftAndRightBuddies(this NodeLocal node, List<uint> leftBuddies, List<uint> rightBuddies) {
+            return node.ApplyOper(adapter => adapter.GetLeftAndRightBuddies(node, leftBuddies, rightBuddies));
         }
 
         public static byte[] ReadProcessData(this ISNode node, short inptsOffset, short outpsOffset) {

@@ -2,8 +2,6 @@ using AlviZo.Nodes;
 
 using Torvitor;
 
-using OPERRES_STATE = AlviZo.OPER_STATE;
-
 namespace AlviZo
 {
     public struct ISNodeOperResult : IOperResult
@@ -11,14 +9,14 @@ namespace AlviZo
         /// <summary>
         /// Node must be non-null before StrResult or the endpoint message is read.
         /// </summary>
-        public ISNodeOperResult(ISNode node, OPERRES_STATE result)
+        public ISNodeOperResult(ISNode node, OPER_STATE result)
         {
             Node = node;
             Result = result;
         }
 
         public ISNode Node { get; private set; }
-        public OPERRES_STATE Result { get; private set; }
+        public OPER_STATE Result { get; private set; }
 
         /// <summary>
         /// Identifies the node by ToStringIdentity instead of only its address.
@@ -29,33 +27,33 @@ namespace AlviZo
         {
             switch (Result)
             {
-                case OPERRES_STATE.REQUEST_NOT_SENT:
+                case OPER_STATE.REQUEST_NOT_SENT:
                     return "Unable to send request";
 
-                case OPERRES_STATE.NOT_RECEIVED:
+                case OPER_STATE.NOT_RECEIVED:
                     return "No answer received";
 
-                case OPERRES_STATE.NOT_APPLIED:
+                case OPER_STATE.NOT_APPLIED:
                     return "Could not apply operation";
 
-                case OPERRES_STATE.PCAP_NEEDED:
+                case OPER_STATE.PCAP_NEEDED:
                     return "Pcap needed";
 
-                case OPERRES_STATE.DUPLICATED_IP_ADDR:
+                case OPER_STATE.DUPLICATED_IP_ADDR:
                     return "Duplicated IPAddress in network";
 
-                case OPERRES_STATE.NODE_NO_MAC_ADDR:
+                case OPER_STATE.NODE_NO_MAC_ADDR:
                     return "Node MAC addr missing";
 
-                case OPERRES_STATE.FW_UPGR_NEEDED:
+                case OPER_STATE.FW_UPGR_NEEDED:
                     return "Newer firmware needed";
 
-                case OPERRES_STATE.NO_ENDPOINT_FOUND_FOR_NODE:
+                case OPER_STATE.NO_ENDPOINT_FOUND_FOR_NODE:
                     // Locally discovered nodes are reached through an adapter, so the message
                     // names the adapter instead of the communicator.
                     return Node.IsLocallyDiscovered ? "Adapter not found" : "Communicator not found";
 
-                case OPERRES_STATE.REQUEST_CREATION_FAILED:
+                case OPER_STATE.REQUEST_CREATION_FAILED:
                     return "Message request creation failed";
                 // OK, SKIP and any state without its own text show the enum name.
                 default:
@@ -66,6 +64,6 @@ namespace AlviZo
         /// <summary>
         /// SKIP counts as success together with OK.
         /// </summary>
-        public bool IsOKOrSkip => Result == OPERRES_STATE.OK || Result == OPERRES_STATE.SKIP;
+        public bool IsOKOrSkip => Result == OPER_STATE.OK || Result == OPER_STATE.SKIP;
     }
 }

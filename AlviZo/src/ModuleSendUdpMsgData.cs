@@ -111,7 +111,7 @@ namespace AlviZo
             }
             // A reply with the newer-protocol answer header is accepted by the code check below
             // without comparing its first byte to RcvCode.
-            bool isCLogix = rcvUdpPacket.UdpPacket.Buffer.Length >= 2 && rcvUdpPacket.UdpPacket.Buffer[0] == ISMessages.IS_PROTOCOL_BYTE1 && rcvUdpPacket.UdpPacket.Buffer[1] == ISMessages.IS_PROTOCOL_ANSWER_BYTE2;
+            bool isNewProtocol = rcvUdpPacket.UdpPacket.Buffer.Length >= 2 && rcvUdpPacket.UdpPacket.Buffer[0] == ISMessages.IS_PROTOCOL_BYTE1 && rcvUdpPacket.UdpPacket.Buffer[1] == ISMessages.IS_PROTOCOL_ANSWER_BYTE2;
             if (this.UdpRequest.IsCLogixTagRequest)
             {
                 if (this.UdpRequest.Data == null || this.UdpRequest.Data.Length < 2)
@@ -139,7 +139,7 @@ namespace AlviZo
                     return false;
                 }
             }
-            else if (isCLogix == false && rcvUdpPacket.UdpPacket.Buffer[0] != (byte)this.RcvCode)
+            else if (isNewProtocol == false && rcvUdpPacket.UdpPacket.Buffer[0] != (byte)this.RcvCode)
             {
                 // A first byte that misses RcvCode is still accepted if it is one of
                 // MultipleRcvCodes.

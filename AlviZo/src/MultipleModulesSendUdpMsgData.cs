@@ -75,7 +75,7 @@ namespace AlviZo
                 return true;
             }
 
-            if (!UdpRequest.ReadQueue.TryDequeue(out ReceivedUdpPacketThroughNetworkEndpoint rxeudp) || rxeudp is null)
+            if (!UdpRequest.ReadQueue.TryDequeue(out ReceivedUdpPacketThroughNetworkEndpoint rcvUdpPacket) || rcvUdpPacket is null)
             {
                 return false;
             }
@@ -83,36 +83,36 @@ namespace AlviZo
             ISNode module;
 
             // Raw frames are matched to a module by source MAC, other packets by source IP.
-            if (rxeudp.UdpPacket.IsRAW)
+            if (rcvUdpPacket.UdpPacket.IsRAW)
             {
-                module = Modules.FirstOrDefault(node => node.MACAddr.Equals(rxeudp.UdpPacket.MACSource));
+                module = Modules.FirstOrDefault(node => node.MACAddr.Equals(rcvUdpPacket.UdpPacket.MACSource));
 
                 if (module is null)
                 {
-                    MainLogger.Info($"FAIL! Received {StrRcvCodeHex} from mac {rxeudp.UdpPacket.MACSource}, but module with such MAC was not found!");
+                    MainLogger.Info($"FAIL! Received {StrRcvCodeHex} from mac {rcvUdpPacket.UdpPacket.MACSource}, but module with such MAC was not found!");
                     return true;
                 }
             } else
             {
-                module = Modules.FirstOrDefault(node => Equals(node.IPAddr, rxeudp.UdpPacket.IPSource));
+                module = Modules.FirstOrDefault(node => Equals(node.IPAddr, rcvUdpPacket.UdpPacket.IPSource));
 
                 if (module is null)
                 {
-                    MainLogger.Info($"FAIL! Received {StrRcvCodeHex} from IP {rxeudp.UdpPacket.IPSource}, but module with such IP was not found!");
+                    MainLogger.Info($"FAIL! Received {StrRcvCodeHex} from IP {rcvUdpPacket.UdpPacket.IPSource}, but module with such IP was not found!");
                     return true;
                 }
             }
 
-            if (rxeudp.UdpPacket.Buffer.Length < 1)
+            if (rcvUdpPacket.UdpPacket.Buffer.Length < 1)
             {
                 MainLogger.Info($"FAIL! {module} {StrRcvCodeHex} received 0 bytes!");
                 return true;
             }
 
             // Byte 0 of the reply must equal the expected receive code.
-            if (rxeudp.UdpPacket.Buffer[0] != (byte)RcvCode)
+            if (rcvUdpPacket.UdpPacket.Buffer[0] != (byte)RcvCode)
             {
-                MainLogger.Info($"STRANGE! {module} waited for code {StrRcvCodeHex} but received code {rxeudp.UdpPacket.Buffer[0]}!");
+                MainLogger.Info($"STRANGE! {module} waited for code {StrRcvCodeHex} but received code {rcvUdpPacket.UdpPacket.Buffer[0]}!");
                 return true;
             }
 
@@ -126,26 +126,26 @@ namespace AlviZo
                     return true;
                 }
 
-                if (rxeudp.UdpPacket.Buffer.Length < 3)
+                if (rcvUdpPacket.UdpPacket.Buffer.Length < 3)
                 {
                     MainLogger.Info($"STRANGE! {module} clogix request waited for more than 3 bytes message!");
                     return true;
                 }
 
-                if (rxeudp.UdpPacket.Buffer[2] != (byte)UdpRequest.Operation)
+                if (rcvUdpPacket.UdpPacket.Buffer[2] != (byte)UdpRequest.Operation)
                 {
-                    MainLogger.Info($"STRANGE! {module} clogix request waited for oper {UdpRequest.Operation} but got {rxeudp.UdpPacket.Buffer[2]}!");
+                    MainLogger.Info($"STRANGE! {module} clogix request waited for oper {UdpRequest.Operation} but got {rcvUdpPacket.UdpPacket.Buffer[2]}!");
                     return true;
                 }
 
-                if (rxeudp.UdpPacket.Buffer[0] != UdpRequest.Data[0] || rxeudp.UdpPacket.Buffer[1] != UdpRequest.Data[1])
+                if (rcvUdpPacket.UdpPacket.Buffer[0] != UdpRequest.Data[0] || rcvUdpPacket.UdpPacket.Buffer[1] != UdpRequest.Data[1])
                 {
-                    MainLogger.Info($"STRANGE! {module} clogix request waited for session {UdpRequest.Data[0]}/{UdpRequest.Data[1]} but got {rxeudp.UdpPacket.Buffer[0]}/{rxeudp.UdpPacket.Buffer[1]}!");
+                    MainLogger.Info($"STRANGE! {module} clogix request waited for session {UdpRequest.Data[0]}/{UdpRequest.Data[1]} but got {rcvUdpPacket.UdpPacket.Buffer[0]}/{rcvUdpPacket.UdpPacket.Buffer[1]}!");
                     return true;
                 }
             }
 
-            OnReceived?.Invoke(module, rxeudp.UdpPacket.Buffer);
+            OnReceived?.Invoke(module, rcvUdpPacket.UdpPacket.Buffer);
 
             // A module is marked as answered only after every check has passed.
             ModulesRcvMap[module] = true;

@@ -2,8 +2,6 @@ using AlviZo.Nodes;
 
 using Torvitor;
 
-using OPERRES_STATE = AlviZo.OPER_STATE;
-
 namespace AlviZo
 {
     public struct NodeDataOperResult : IOperResult
@@ -11,14 +9,14 @@ namespace AlviZo
         /// <summary>
         /// Node must be non-null before StrResult is read, because it is dereferenced there.
         /// </summary>
-        public NodeDataOperResult(INodeData node, OPERRES_STATE result)
+        public NodeDataOperResult(INodeData node, OPER_STATE result)
         {
             Node = node;
             Result = result;
         }
 
         public INodeData Node { get; private set; }
-        public OPERRES_STATE Result { get; private set; }
+        public OPER_STATE Result { get; private set; }
 
         public string StrResult => $"{Node.StrIPAddr} - {TransformResultToStr()}";
 
@@ -26,31 +24,31 @@ namespace AlviZo
         {
             switch (Result)
             {
-                case OPERRES_STATE.REQUEST_NOT_SENT:
+                case OPER_STATE.REQUEST_NOT_SENT:
                     return "Unable to send request";
 
-                case OPERRES_STATE.NOT_RECEIVED:
+                case OPER_STATE.NOT_RECEIVED:
                     return "No answer received";
 
-                case OPERRES_STATE.NOT_APPLIED:
+                case OPER_STATE.NOT_APPLIED:
                     return "Could not apply operation";
 
-                case OPERRES_STATE.PCAP_NEEDED:
+                case OPER_STATE.PCAP_NEEDED:
                     return "Pcap needed";
 
-                case OPERRES_STATE.DUPLICATED_IP_ADDR:
+                case OPER_STATE.DUPLICATED_IP_ADDR:
                     return "Duplicated IPAddress in network";
 
-                case OPERRES_STATE.NODE_NO_MAC_ADDR:
+                case OPER_STATE.NODE_NO_MAC_ADDR:
                     return "Node MAC addr missing";
 
-                case OPERRES_STATE.FW_UPGR_NEEDED:
+                case OPER_STATE.FW_UPGR_NEEDED:
                     return "Newer firmware needed";
 
-                case OPERRES_STATE.NO_ENDPOINT_FOUND_FOR_NODE:
+                case OPER_STATE.NO_ENDPOINT_FOUND_FOR_NODE:
                     return "Communicator not found";
 
-                case OPERRES_STATE.REQUEST_CREATION_FAILED:
+                case OPER_STATE.REQUEST_CREATION_FAILED:
                     return "Message request creation failed";
 
                 // OK, SKIP and any state without its own text show the enum name.
@@ -62,12 +60,12 @@ namespace AlviZo
         /// <summary>
         /// SKIP counts as success, so callers treating this as "no error" also pass skipped nodes.
         /// </summary>
-        public bool IsOKOrSkip => Result == OPERRES_STATE.OK || Result == OPERRES_STATE.SKIP;
+        public bool IsOKOrSkip => Result == OPER_STATE.OK || Result == OPER_STATE.SKIP;
 
-        public static NodeDataOperResult OK(INodeData node) => new NodeDataOperResult(node, OPERRES_STATE.OK);
+        public static NodeDataOperResult OK(INodeData node) => new NodeDataOperResult(node, OPER_STATE.OK);
         /// <summary>
         /// Creates a SKIP result, which StrResult shows as the plain enum name.
         /// </summary>
-        public static NodeDataOperResult SKIP_ERR_MSG(INodeData node) => new NodeDataOperResult(node, OPERRES_STATE.SKIP);
+        public static NodeDataOperResult SKIP_ERR_MSG(INodeData node) => new NodeDataOperResult(node, OPER_STATE.SKIP);
     }
 }
