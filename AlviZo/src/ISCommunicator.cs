@@ -790,7 +790,7 @@ namespace AlviZo
 				ushort dataLen = BitConverter.ToUInt16(buffer, 4);
 				if (buffer.Length < (8 + dataLen)) return; //some unexpected data firmware response
 
-				if ((byte)(buffer[2] & 0xf0) != 0x40) return; //not successfiull response
+				if ((buffer[2] & 0xf0) != 0x40) return; //not successfiull response
 
 				if (cfgMap.Length < cfgAddress + dataLen) return; //unexpected response, the station might have AR_EMBB_CFG_SIZE different from the actual size of the requested cfg packet.
 
@@ -827,7 +827,7 @@ namespace AlviZo
 				if (buffer.Length < 8) return; // must at least include 8 bytes of the generic header
 
 				// Firmware uses a "success: highest nibble = 0x40" convention across 7500 config packets.
-				if ((byte)(buffer[2] & 0xf0) != 0x40) return;
+				if ((buffer[2] & 0xf0) != 0x40) return;
 
 				isOK = true;
 			};

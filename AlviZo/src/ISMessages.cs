@@ -896,7 +896,7 @@ namespace AlviZo
             public static ushort GetTagsSessionID()
             {
                 semaphore.Wait();
-                var result = (ushort)(++TagsSessionID);
+                var result = ++TagsSessionID;
                 semaphore.Release();
 
                 return result;
@@ -905,7 +905,7 @@ namespace AlviZo
             public static ushort GetWordSessionID()
             {
                 semaphore.Wait();
-                var result = (ushort)(++WordSessionID);
+                var result = ++WordSessionID;
                 semaphore.Release();
 
                 return result;

@@ -17,9 +17,9 @@ namespace AlviZo.Nodes {
                 // e.g. AI major 103 becomes 3, while AI major 3 stays 3.
                 if (DevType == DEVICE_MAINTYPE.ERSC_ASIA && Major >= 200)
                     return (byte)(Major - 200);
-                else if ((DevType == DEVICE_MAINTYPE.AI || DevType == DEVICE_MAINTYPE.DEMATIC || DevType == DEVICE_MAINTYPE.IO || DevType == DEVICE_MAINTYPE.CONVEYPROXY) && Major >= 100L)
+                else if ((DevType == DEVICE_MAINTYPE.AI || DevType == DEVICE_MAINTYPE.DEMATIC || DevType == DEVICE_MAINTYPE.IO || DevType == DEVICE_MAINTYPE.CONVEYPROXY) && Major >= 100)
                     return (byte)(Major - 100);
-                else if (DevType == DEVICE_MAINTYPE.AI_48V && Major >= 150L)
+                else if (DevType == DEVICE_MAINTYPE.AI_48V && Major >= 150)
                     return (byte)(Major - 150);
 
                 return Major;

@@ -107,7 +107,7 @@ namespace AlviZo.Nodes
         /// customerID defaults to 0, so the customer-specific name for subtype 149 is never picked
         /// unless a caller passes it.
         /// </summary>
-        public static string GetDeviceName(INodeData node, byte customerID = (byte)0)
+        public static string GetDeviceName(INodeData node, byte customerID = 0)
         {
             return ModuleInfo.GetDeviceName(node.NodeSubtype, customerID, node.NodeFWVersion);
         }
@@ -143,15 +143,15 @@ namespace AlviZo.Nodes
                     return "ConveyLinx-Ai";
                 case 149:
                     // Customer 5 gets a different display name for the same hardware.
-                    if ((int)customerID == 5) { return "ConveyLinx-D-Global"; }
+                    if (customerID == 5) { return "ConveyLinx-D-Global"; }
                     return "DRC-Ai";
                 case 150:
                     return "ConveyLinx-Ai2";
                 case 151:
                     // The name depends on the firmware window 5.53 to 5.65 inclusive. Anything
                     // outside that window gets the -00 name.
-                    return fwVersion.IsBiggerOrEqualTo((byte)5, (byte)53, new byte?())
-                        && fwVersion.IsLessOrEqualTo((byte)5, (byte)65, new byte?()) ?
+                    return fwVersion.IsBiggerOrEqualTo(5, 53)
+                        && fwVersion.IsLessOrEqualTo(5, 65) ?
                         "ECC-DFC-24-50" : "ECC-DFC-24-00";
                 case 152:
                     return "ConveyLinx-Ai3 RC";
@@ -234,13 +234,13 @@ namespace AlviZo.Nodes
                 case 145:
                     return "ConveyLinx-Ai";
                 case 149:
-                    if ((int)customerId == 5) { return "ConveyLinx-D-Global"; }
+                    if (customerId == 5) { return "ConveyLinx-D-Global"; }
                     return "DRC-Ai";
                 case 150:
                     return "ConveyLinx-Ai2";
                 case 151:
-                    return fwVersion.IsBiggerOrEqualTo((byte)5, (byte)53, new byte?())
-                           && fwVersion.IsLessOrEqualTo((byte)5, (byte)65, new byte?()) ?
+                    return fwVersion.IsBiggerOrEqualTo(5, 53)
+                           && fwVersion.IsLessOrEqualTo(5, 65) ?
                            "ECC-DFC-24-50" : "ECC-DFC-24-00";
                 case 152:
                 case 153:
@@ -305,8 +305,8 @@ namespace AlviZo.Nodes
             {
                 case DEVICE_MAINTYPE.ERSC:
                 case DEVICE_MAINTYPE.CONVEYNET_IP:
-                    if (node.NodeFWVersion.IsLessThan((byte)3, (byte)19, new byte?())) { return 363; }
-                    return node.NodeFWVersion.IsBiggerOrEqualTo((byte)4, (byte)1, new byte?()) ?
+                    if (node.NodeFWVersion.IsLessThan(3, 19)) { return 363; }
+                    return node.NodeFWVersion.IsBiggerOrEqualTo(4, 1) ?
                         (short)512 : (short)383;
                 case DEVICE_MAINTYPE.ERSC_ASIA:
                     return 700;
@@ -375,8 +375,8 @@ namespace AlviZo.Nodes
         {
             if (node.NodeEnumType != DEVICE_MAINTYPE.AI)
                 return false;
-            return node.NodeFWVersion.IsBiggerOrEqualTo((byte)60, (byte)50, new byte?())
-                && node.NodeFWVersion.IsLessOrEqualTo((byte)60, (byte)60, new byte?());
+            return node.NodeFWVersion.IsBiggerOrEqualTo(60, 50)
+                && node.NodeFWVersion.IsLessOrEqualTo(60, 60);
         }
 
         /// <summary>
@@ -478,7 +478,7 @@ namespace AlviZo.Nodes
             switch (ModuleInfo.GetDeviceType(node.NodeSubtype))
             {
                 case DEVICE_MAINTYPE.ERSC:
-                    return node.NodeFWVersion.IsLessOrEqualTo((byte)4, (byte)26, new byte?()) ? "4.27" : "5.07";
+                    return node.NodeFWVersion.IsLessOrEqualTo(4, 26) ? "4.27" : "5.07";
                 case DEVICE_MAINTYPE.AI:
                     return "6.11";
                 case DEVICE_MAINTYPE.AI_48V:
@@ -561,22 +561,14 @@ namespace AlviZo.Nodes
             List<MOTOR_TYPE> motorTypes = ModuleInfo.IsSEWSubtype(ModuleInfo.GetDeviceSubtype(subtype)) ? ModuleInfo.MotorTypes_SEW_48V : ModuleInfo.MotorTypes_Ai48V;
             foreach (MOTOR_TYPE motorType in motorTypes)
             {
-                int currentLimit1 = (int)motorType.CurrentLimit;
-                int currentLimit2 = (int)currentLimit;
-                if (currentLimit1 == currentLimit2)
+                if (motorType.CurrentLimit == currentLimit)
                 {
-                    int hallPolarity1 = (int)motorType.HallPolarity;
-                    int num = (int)hallPolarity;
-                    if (hallPolarity1 == num)
+                    if (motorType.HallPolarity == hallPolarity)
                     {
-                        int hallFrequency1 = (int)motorType.HallFrequency;
-                        int hallFreq = (int)hallFrequency;
                         // A Hall frequency of 625 matches every preset.
-                        if (hallFrequency1 == hallFreq || hallFrequency == HALL_FREQUENCY_16)
+                        if (motorType.HallFrequency == hallFrequency || hallFrequency == HALL_FREQUENCY_16)
                         {
-                            int startCurrent1 = (int)motorType.StartCurrent;
-                            int startCurrent2 = (int)startCurrent;
-                            if (startCurrent1 == startCurrent2)
+                            if (motorType.StartCurrent == startCurrent)
                                 return motorType;
                         }
                     }
@@ -604,21 +596,13 @@ namespace AlviZo.Nodes
             {
                 foreach (MOTOR_TYPE motorType in motorTypes)
                 {
-                    int currentLimit1 = (int)motorType.CurrentLimit;
-                    int currentLimit2 = (int)currentLimit;
-                    if (currentLimit1 == currentLimit2)
+                    if (motorType.CurrentLimit == currentLimit)
                     {
-                        int hallPolarity1 = (int)motorType.HallPolarity;
-                        int num = (int)hallPolarity;
-                        if (hallPolarity1 == num)
+                        if (motorType.HallPolarity == hallPolarity)
                         {
-                            int hallFrequency1 = (int)motorType.HallFrequency;
-                            int hallFreq = (int)hallFrequency;
-                            if (hallFrequency1 == hallFreq || hallFrequency == HALL_FREQUENCY_16)
+                            if (motorType.HallFrequency == hallFrequency || hallFrequency == HALL_FREQUENCY_16)
                             {
-                                int startCurrent1 = (int)motorType.StartCurrent;
-                                int startCurrent2 = startCurrent;
-                                if (startCurrent1 == startCurrent2)
+                                if (motorType.StartCurrent == startCurrent)
                                     return motorType;
                             }
                         }
@@ -633,44 +617,28 @@ namespace AlviZo.Nodes
                     // A startup time of 26 is matched on polarity, frequency and startup time
                     // only, with current limit and start current ignored. None of the presets here
                     // has startup time 26, so this path can only match a preset added later.
-                    if ((int)motorStartUpTime == 26)
+                    if (motorStartUpTime == 26)
                     {
-                        int hallPolarity1 = (int)motorType.HallPolarity;
-                        int num1 = (int)hallPolarity;
-                        if (hallPolarity1 == num1)
+                        if (motorType.HallPolarity == hallPolarity)
                         {
-                            int hallFrequency1 = (int)motorType.HallFrequency;
-                            int num2 = (int)hallFrequency;
-                            if (hallFrequency1 == num2)
+                            if (motorType.HallFrequency == hallFrequency)
                             {
-                                int motorStartupTime = (int)motorType.MotorStartupTime;
-                                int num3 = (int)motorStartUpTime;
-                                if (motorStartupTime == num3)
+                                if (motorType.MotorStartupTime == motorStartUpTime)
                                     return motorType;
                             }
                         }
                     }
                     else
                     {
-                        int currentLimit1 = (int)motorType.CurrentLimit;
-                        int currentLimit2 = (int)currentLimit;
-                        if (currentLimit1 == currentLimit2)
+                        if (motorType.CurrentLimit == currentLimit)
                         {
-                            int hallPolarity1 = (int)motorType.HallPolarity;
-                            int num1 = (int)hallPolarity;
-                            if (hallPolarity1 == num1)
+                            if (motorType.HallPolarity == hallPolarity)
                             {
-                                int hallFrequency1 = (int)motorType.HallFrequency;
-                                int num2 = (int)hallFrequency;
-                                if (hallFrequency1 == num2)
+                                if (motorType.HallFrequency == hallFrequency)
                                 {
-                                    int startCurrent1 = (int)motorType.StartCurrent;
-                                    int startCurrent2 = startCurrent;
-                                    if (startCurrent1 == startCurrent2)
+                                    if (motorType.StartCurrent == startCurrent)
                                     {
-                                        int motorStartupTime = (int)motorType.MotorStartupTime;
-                                        int num3 = (int)motorStartUpTime;
-                                        if (motorStartupTime == num3)
+                                        if (motorType.MotorStartupTime == motorStartUpTime)
                                             return motorType;
                                     }
                                 }
@@ -684,27 +652,17 @@ namespace AlviZo.Nodes
             // over a closer one further down.
             foreach (MOTOR_TYPE motorType in motorTypes)
             {
-                int currentLimit1 = (int)motorType.CurrentLimit;
-                int currentLimit2 = (int)currentLimit;
-                if (currentLimit1 == currentLimit2)
+                if (motorType.CurrentLimit == currentLimit)
                 {
-                    int hallPolarity1 = (int)motorType.HallPolarity;
-                    int num1 = (int)hallPolarity;
-                    if (hallPolarity1 == num1)
+                    if (motorType.HallPolarity == hallPolarity)
                     {
-                        int hallFrequency1 = (int)motorType.HallFrequency;
-                        int num2 = (int)hallFrequency;
-                        if (hallFrequency1 == num2)
+                        if (motorType.HallFrequency == hallFrequency)
                             return motorType;
                     }
                 }
-                int currentLimit3 = (int)motorType.CurrentLimit;
-                int currentLimit4 = (int)currentLimit;
-                if (currentLimit3 == currentLimit4)
+                if (motorType.CurrentLimit == currentLimit)
                 {
-                    int startCurrent1 = (int)motorType.StartCurrent;
-                    int startCurrent2 = startCurrent;
-                    if (startCurrent1 == startCurrent2)
+                    if (motorType.StartCurrent == startCurrent)
                         return motorType;
                 }
             }
@@ -718,10 +676,10 @@ namespace AlviZo.Nodes
         public static MOTOR_TYPE GetMotorTypeByName(byte subtype, string motorTypeName)
         {
             List<MOTOR_TYPE> motorTypes = ModuleInfo.GetMotorTypes(subtype);
-            bool flag = ModuleInfo.IsAI(subtype);
+            bool isAI = ModuleInfo.IsAI(subtype);
             foreach (MOTOR_TYPE motorType in motorTypes)
             {
-                if (flag && motorType.NameAi == motorTypeName)
+                if (isAI && motorType.NameAi == motorTypeName)
                     return motorType;
                 if (motorType.Name == motorTypeName)
                     return motorType;
@@ -758,226 +716,226 @@ namespace AlviZo.Nodes
             {
                 Name = "Senergy ECO",
                 NameAi = "Senergy-Ai ECO",
-                CurrentLimit = (ushort)2800,
-                HallPolarity = (ushort)1,
-                HallFrequency = (ushort)483,
-                StartCurrent = (ushort)3000,
-                TempLimit = (ushort)105,
-                MotorStartupTime = (ushort)0
+                CurrentLimit = 2800,
+                HallPolarity = 1,
+                HallFrequency = 483,
+                StartCurrent = 3000,
+                TempLimit = 105,
+                MotorStartupTime = 0
             });
             ModuleInfo.MotorTypes.Add(new MOTOR_TYPE()
             {
                 Name = "Senergy BOOST",
                 NameAi = "Senergy-Ai BOOST",
-                CurrentLimit = (ushort)3600,
-                HallPolarity = (ushort)1,
-                HallFrequency = (ushort)350,
-                StartCurrent = (ushort)5000,
-                TempLimit = (ushort)105,
-                MotorStartupTime = (ushort)0
+                CurrentLimit = 3600,
+                HallPolarity = 1,
+                HallFrequency = 350,
+                StartCurrent = 5000,
+                TempLimit = 105,
+                MotorStartupTime = 0
             });
             ModuleInfo.MotorTypes.Add(new MOTOR_TYPE()
             {
                 Name = "Senergy BOOST, 8A",
                 NameAi = "Senergy-Ai BOOST, 8A",
-                CurrentLimit = (ushort)3600,
-                HallPolarity = (ushort)1,
-                HallFrequency = (ushort)350,
-                StartCurrent = (ushort)8000,
-                TempLimit = (ushort)105,
-                MotorStartupTime = (ushort)0
+                CurrentLimit = 3600,
+                HallPolarity = 1,
+                HallFrequency = 350,
+                StartCurrent = 8000,
+                TempLimit = 105,
+                MotorStartupTime = 0
             });
-            ModuleInfo.MotorTypes_Ai_Common.AddRange((IEnumerable<MOTOR_TYPE>)ModuleInfo.MotorTypes);
+            ModuleInfo.MotorTypes_Ai_Common.AddRange(ModuleInfo.MotorTypes);
             ModuleInfo.MotorTypes_Ai_Common.Add(new MOTOR_TYPE()
             {
                 Name = "Senergy ECO +",
                 NameAi = "Senergy-Ai ECO +",
-                CurrentLimit = (ushort)4100,
-                HallPolarity = (ushort)1,
-                HallFrequency = (ushort)483,
-                StartCurrent = (ushort)4100,
-                TempLimit = (ushort)105,
-                MotorStartupTime = (ushort)29
+                CurrentLimit = 4100,
+                HallPolarity = 1,
+                HallFrequency = 483,
+                StartCurrent = 4100,
+                TempLimit = 105,
+                MotorStartupTime = 29
             });
             ModuleInfo.MotorTypes_SEW.Add(new MOTOR_TYPE()
             {
                 Name = "3 A",
                 NameAi = "3 A",
-                CurrentLimit = (ushort)3000,
-                HallPolarity = (ushort)1,
-                HallFrequency = (ushort)483,
-                StartCurrent = (ushort)3500,
-                TempLimit = (ushort)105,
-                MotorStartupTime = (ushort)0
+                CurrentLimit = 3000,
+                HallPolarity = 1,
+                HallFrequency = 483,
+                StartCurrent = 3500,
+                TempLimit = 105,
+                MotorStartupTime = 0
             });
             ModuleInfo.MotorTypes_SEW.Add(new MOTOR_TYPE()
             {
                 Name = "5 A",
                 NameAi = "5 A",
-                CurrentLimit = (ushort)5000,
-                HallPolarity = (ushort)1,
-                HallFrequency = (ushort)483,
-                StartCurrent = (ushort)7000,
-                TempLimit = (ushort)105,
-                MotorStartupTime = (ushort)0
+                CurrentLimit = 5000,
+                HallPolarity = 1,
+                HallFrequency = 483,
+                StartCurrent = 7000,
+                TempLimit = 105,
+                MotorStartupTime = 0
             });
             ModuleInfo.MotorTypes_SEW.Add(new MOTOR_TYPE()
             {
                 Name = "7 A",
                 NameAi = "7 A",
-                CurrentLimit = (ushort)7200,
-                HallPolarity = (ushort)1,
-                HallFrequency = (ushort)483,
-                StartCurrent = (ushort)9000,
-                TempLimit = (ushort)105,
-                MotorStartupTime = (ushort)0
+                CurrentLimit = 7200,
+                HallPolarity = 1,
+                HallFrequency = 483,
+                StartCurrent = 9000,
+                TempLimit = 105,
+                MotorStartupTime = 0
             });
             // The 48V presets use a much smaller CurrentLimit scale than the 24V ones, and
             // TempLimit is 0. Their Name is left null.
             ModuleInfo.MotorTypes_Ai48V.Add(new MOTOR_TYPE()
             {
                 NameAi = "Senergy-Ai48 1.7 A",
-                CurrentLimit = (ushort)95,
-                HallPolarity = (ushort)1,
-                HallFrequency = (ushort)583,
-                StartCurrent = (ushort)5000,
-                TempLimit = (ushort)0,
-                MotorStartupTime = (ushort)0
+                CurrentLimit = 95,
+                HallPolarity = 1,
+                HallFrequency = 583,
+                StartCurrent = 5000,
+                TempLimit = 0,
+                MotorStartupTime = 0
             });
             ModuleInfo.MotorTypes_Ai48V.Add(new MOTOR_TYPE()
             {
                 NameAi = "Senergy-Ai48 2 A",
-                CurrentLimit = (ushort)109,
-                HallPolarity = (ushort)1,
-                HallFrequency = (ushort)583,
-                StartCurrent = (ushort)5000,
-                TempLimit = (ushort)0,
-                MotorStartupTime = (ushort)0
+                CurrentLimit = 109,
+                HallPolarity = 1,
+                HallFrequency = 583,
+                StartCurrent = 5000,
+                TempLimit = 0,
+                MotorStartupTime = 0
             });
             ModuleInfo.MotorTypes_Ai48V.Add(new MOTOR_TYPE()
             {
                 NameAi = "Senergy-Ai48 2.5 A",
-                CurrentLimit = (ushort)133,
-                HallPolarity = (ushort)1,
-                HallFrequency = (ushort)583,
-                StartCurrent = (ushort)5000,
-                TempLimit = (ushort)0,
-                MotorStartupTime = (ushort)0
+                CurrentLimit = 133,
+                HallPolarity = 1,
+                HallFrequency = 583,
+                StartCurrent = 5000,
+                TempLimit = 0,
+                MotorStartupTime = 0
             });
             ModuleInfo.MotorTypes_Ai48V.Add(new MOTOR_TYPE()
             {
                 NameAi = "Senergy-Ai48 3.5 A",
-                CurrentLimit = (ushort)180,
-                HallPolarity = (ushort)1,
-                HallFrequency = (ushort)583,
-                StartCurrent = (ushort)7000,
-                TempLimit = (ushort)0,
-                MotorStartupTime = (ushort)0
+                CurrentLimit = 180,
+                HallPolarity = 1,
+                HallFrequency = 583,
+                StartCurrent = 7000,
+                TempLimit = 0,
+                MotorStartupTime = 0
             });
             ModuleInfo.MotorTypes_Ai48V.Add(new MOTOR_TYPE()
             {
                 NameAi = "Senergy-Ai48 4 A",
-                CurrentLimit = (ushort)205,
-                HallPolarity = (ushort)1,
-                HallFrequency = (ushort)583,
-                StartCurrent = (ushort)7000,
-                TempLimit = (ushort)0,
-                MotorStartupTime = (ushort)0
+                CurrentLimit = 205,
+                HallPolarity = 1,
+                HallFrequency = 583,
+                StartCurrent = 7000,
+                TempLimit = 0,
+                MotorStartupTime = 0
             });
             ModuleInfo.MotorTypes_Ai48V.Add(new MOTOR_TYPE()
             {
                 NameAi = "Senergy-Ai48 Max Torque",
-                CurrentLimit = (ushort)205,
-                HallPolarity = (ushort)1,
-                HallFrequency = (ushort)583,
-                StartCurrent = (ushort)12000,
-                TempLimit = (ushort)0,
-                MotorStartupTime = (ushort)0
+                CurrentLimit = 205,
+                HallPolarity = 1,
+                HallFrequency = 583,
+                StartCurrent = 12000,
+                TempLimit = 0,
+                MotorStartupTime = 0
             });
             ModuleInfo.MotorTypes_SEW_48V.Add(new MOTOR_TYPE()
             {
                 NameAi = "1.7 A",
-                CurrentLimit = (ushort)95,
-                HallPolarity = (ushort)1,
-                HallFrequency = (ushort)583,
-                StartCurrent = (ushort)5000,
-                TempLimit = (ushort)0,
-                MotorStartupTime = (ushort)0
+                CurrentLimit = 95,
+                HallPolarity = 1,
+                HallFrequency = 583,
+                StartCurrent = 5000,
+                TempLimit = 0,
+                MotorStartupTime = 0
             });
             ModuleInfo.MotorTypes_SEW_48V.Add(new MOTOR_TYPE()
             {
                 NameAi = "2 A",
-                CurrentLimit = (ushort)109,
-                HallPolarity = (ushort)1,
-                HallFrequency = (ushort)583,
-                StartCurrent = (ushort)5000,
-                TempLimit = (ushort)0,
-                MotorStartupTime = (ushort)0
+                CurrentLimit = 109,
+                HallPolarity = 1,
+                HallFrequency = 583,
+                StartCurrent = 5000,
+                TempLimit = 0,
+                MotorStartupTime = 0
             });
             ModuleInfo.MotorTypes_SEW_48V.Add(new MOTOR_TYPE()
             {
                 NameAi = "2.5 A",
-                CurrentLimit = (ushort)133,
-                HallPolarity = (ushort)1,
-                HallFrequency = (ushort)583,
-                StartCurrent = (ushort)5000,
-                TempLimit = (ushort)0,
-                MotorStartupTime = (ushort)0
+                CurrentLimit = 133,
+                HallPolarity = 1,
+                HallFrequency = 583,
+                StartCurrent = 5000,
+                TempLimit = 0,
+                MotorStartupTime = 0
             });
             ModuleInfo.MotorTypes_SEW_48V.Add(new MOTOR_TYPE()
             {
                 NameAi = "3.5 A",
-                CurrentLimit = (ushort)180,
-                HallPolarity = (ushort)1,
-                HallFrequency = (ushort)583,
-                StartCurrent = (ushort)7000,
-                TempLimit = (ushort)0,
-                MotorStartupTime = (ushort)0
+                CurrentLimit = 180,
+                HallPolarity = 1,
+                HallFrequency = 583,
+                StartCurrent = 7000,
+                TempLimit = 0,
+                MotorStartupTime = 0
             });
             ModuleInfo.MotorTypes_SEW_48V.Add(new MOTOR_TYPE()
             {
                 NameAi = "4 A",
-                CurrentLimit = (ushort)205,
-                HallPolarity = (ushort)1,
-                HallFrequency = (ushort)583,
-                StartCurrent = (ushort)7000,
-                TempLimit = (ushort)0,
-                MotorStartupTime = (ushort)0
+                CurrentLimit = 205,
+                HallPolarity = 1,
+                HallFrequency = 583,
+                StartCurrent = 7000,
+                TempLimit = 0,
+                MotorStartupTime = 0
             });
-            ModuleInfo.MotorTypes_Valretro.AddRange((IEnumerable<MOTOR_TYPE>)ModuleInfo.MotorTypes_Ai_Common);
+            ModuleInfo.MotorTypes_Valretro.AddRange(ModuleInfo.MotorTypes_Ai_Common);
             ModuleInfo.MotorTypes_Valretro.Add(new MOTOR_TYPE()
             {
                 Name = "Senergy Valretro",
                 NameAi = "Senergy Valretro",
-                CurrentLimit = (ushort)3600,
-                HallPolarity = (ushort)1,
-                HallFrequency = (ushort)535,
-                StartCurrent = (ushort)5000,
-                TempLimit = (ushort)105,
-                MotorStartupTime = (ushort)30
+                CurrentLimit = 3600,
+                HallPolarity = 1,
+                HallFrequency = 535,
+                StartCurrent = 5000,
+                TempLimit = 105,
+                MotorStartupTime = 30
             });
             ModuleInfo.MotorTypes_Valretro.Add(new MOTOR_TYPE()
             {
                 Name = "Senergy Valretro BOOST",
                 NameAi = "Senergy Valretro BOOST",
-                CurrentLimit = (ushort)3600,
-                HallPolarity = (ushort)1,
-                HallFrequency = (ushort)535,
-                StartCurrent = (ushort)8000,
-                TempLimit = (ushort)105,
-                MotorStartupTime = (ushort)30
+                CurrentLimit = 3600,
+                HallPolarity = 1,
+                HallFrequency = 535,
+                StartCurrent = 8000,
+                TempLimit = 105,
+                MotorStartupTime = 30
             });
-            ModuleInfo.MotorTypes_Ai.AddRange((IEnumerable<MOTOR_TYPE>)ModuleInfo.MotorTypes_Ai_Common);
+            ModuleInfo.MotorTypes_Ai.AddRange(ModuleInfo.MotorTypes_Ai_Common);
             ModuleInfo.MotorTypes_Ai.Add(new MOTOR_TYPE()
             {
                 Name = "PDU Max",
                 NameAi = "PDU Max",
-                CurrentLimit = (ushort)3600,
-                HallPolarity = (ushort)1,
-                HallFrequency = (ushort)535,
-                StartCurrent = (ushort)8000,
-                TempLimit = (ushort)105,
-                MotorStartupTime = (ushort)30
+                CurrentLimit = 3600,
+                HallPolarity = 1,
+                HallFrequency = 535,
+                StartCurrent = 8000,
+                TempLimit = 105,
+                MotorStartupTime = 30
             });
         }
     }

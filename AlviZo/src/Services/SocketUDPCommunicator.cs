@@ -77,7 +77,7 @@ namespace AlviZo.Services
 				return NetworkManagementErrorCode.PACKET_NULL;
 			}
 
-			var epDestination = new IPEndPoint(ep.IPAddr, (int)request.DstPort);
+			var epDestination = new IPEndPoint(ep.IPAddr, request.DstPort);
 			var sndErrCode = NetworkManagementErrorCode.UNABLE_TO_SEND;
 
 			IntPtr routeAddId = IntPtr.Zero;
