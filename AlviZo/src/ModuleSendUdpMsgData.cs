@@ -13,7 +13,7 @@ namespace AlviZo
     /// </summary>
     internal class ModuleSendUdpMsgData
     {
-        public ModuleSendUdpMsgData(UDP_OPERATION rcvCode, System.Collections.Generic.IEnumerable<byte> otherRcvCodes, AlviZo.Nodes.ISNode module, UdpRequest request, int retries, int timeout, Action<Byte[]> onReceived = null) : this(rcvCode, module, request, retries, timeout, onReceived)
+        public ModuleSendUdpMsgData(UDP_OPERATION rcvCode, IEnumerable<byte> otherRcvCodes, ISNode module, UdpRequest request, int retries, int timeout, Action<Byte[]> onReceived = null) : this(rcvCode, module, request, retries, timeout, onReceived)
         {
             this.MultipleRcvCodes = otherRcvCodes;
         }
