@@ -368,18 +368,18 @@ namespace AlviZo
 
 		internal IEnumerable<ISNodeOperResult> ReadLockBits(IEnumerable<ISNode> nodes)
 		{
-			foreach (var on in nodes)
+			foreach (var node in nodes)
 			{
-				on.AreLockBitsRead = false;
+				node.AreLockBitsRead = false;
 			}
 
 			var firstResults = ReadLockBits(nodes, true);
 
 			var lockBitsReadResults = firstResults.Where(result => result.Result == OPER_STATE.OK).ToList();
 
-			foreach (var ni in lockBitsReadResults.Select(m => m.Node))
+			foreach (var node in lockBitsReadResults.Select(m => m.Node))
 			{
-				ni.AreLockBitsRead = true;
+				node.AreLockBitsRead = true;
 			}
 
 			var lockBitsNotReadResults = firstResults.Where(result => result.Result != OPER_STATE.OK).ToList();
@@ -388,9 +388,9 @@ namespace AlviZo
 
 			var secondResults = ReadLockBits(lockBitsNotReadResults.Select(res => res.Node), false);
 
-			foreach (var ms in secondResults.Where(m => m.Result == OPER_STATE.OK).Select(m => m.Node))
+			foreach (var node in secondResults.Where(m => m.Result == OPER_STATE.OK).Select(m => m.Node))
 			{
-				ms.AreLockBitsRead = true;
+				node.AreLockBitsRead = true;
 			}
 
 			return secondResults.Union(lockBitsReadResults).OrderBy(result => result.Node.IPAddrDword);
@@ -1830,10 +1830,10 @@ namespace AlviZo
 			ushort sessionIDCFG = BitConverter.ToUInt16(dataBuffer, 0);
 			byte packetCodeCFG = (byte)(dataBuffer[2] & 0x0f);
 
-			UdpRequest? userequest = UdpRequests.FirstOrDefault(item => item.IsSent && !item.IsReceived && item.IsCLogixTagRequest && packetCodeCFG == (byte)item.Operation && sessionIDCFG == item.SessionID);
-			if (userequest != null)
+			UdpRequest? tagRequest = UdpRequests.FirstOrDefault(item => item.IsSent && !item.IsReceived && item.IsCLogixTagRequest && packetCodeCFG == (byte)item.Operation && sessionIDCFG == item.SessionID);
+			if (tagRequest != null)
 			{
-				userequest.EnqueueResponse(this, dataBuffer, ipRemote, srcMACAddr);
+				tagRequest.EnqueueResponse(this, dataBuffer, ipRemote, srcMACAddr);
 				return;
 			}
 
