@@ -1858,6 +1858,10 @@ namespace AlviZo
 
 
 			uint sessionID = BitConverter.ToUInt32(dataBuffer, 4);
+			// An answer echoes bytes 4-7 of its request: the request's session, or the fixed bytes of a
+			// template. One that echoes another session is a late answer to an earlier request, and the
+			// fallbacks below hand it to no other request.
+			bool EchoesRequest(UdpRequest item) => item.Data.Length >= 8 && BitConverter.ToUInt32(item.Data, 4) == sessionID;
 
 
 			byte operCodeOfRequest = (byte)((operCodeOfResponse == (byte)UDP_OPERATION.AC || operCodeOfResponse == (byte)UDP_OPERATION.CUST_FNC_RESP) ? operCodeOfResponse - 8 : operCodeOfResponse - 1);
@@ -1873,11 +1877,11 @@ namespace AlviZo
 				actual_udp_request =
 					UdpRequests.LastOrDefault(item => (byte)item.Operation == operCodeOfRequest && item.IsSent && item.SessionID == sessionID)
 					??
-					UdpRequests.LastOrDefault(item => (byte)item.Operation == operCodeOfRequest && item.IsSent)
+					UdpRequests.LastOrDefault(item => (byte)item.Operation == operCodeOfRequest && item.IsSent && EchoesRequest(item))
 					??
 					UdpRequests.LastOrDefault(item => item.SessionID == sessionID && item.IsSent)
 					??
-					UdpRequests.LastOrDefault(item => item.SrcPort == dstPort && item.DstPort == srcPort && item.IsSent && !item.AcceptOnlyExpectedOperationCode)
+					UdpRequests.LastOrDefault(item => item.SrcPort == dstPort && item.DstPort == srcPort && item.IsSent && !item.AcceptOnlyExpectedOperationCode && EchoesRequest(item))
 					;
 			}
 

@@ -175,6 +175,32 @@ namespace AlviZo.Tests
         }
 
         [Fact]
+        public void ALateAnswerOfTheModuleReadBefore_IsNotTakenByTheWaitingRequest()
+        {
+            var ai = Plant.Node(PlantFixture.AI);
+            var ersc = Plant.Node(PlantFixture.ERSC);
+            var done = ISMessages.BuildUDPRequest(UDP_OPERATION.PACKET_GET_FUNCTIONS_REQT, ai);
+            // The next request of the same operation, sent from a local port as capture sends it.
+            var waiting = ISMessages.BuildUDPRequest(UDP_OPERATION.PACKET_GET_FUNCTIONS_REQT, ersc);
+            waiting.IsSent = true;
+            waiting.SrcPort = 30100;
+            // An answer with no functions: operation, flags, length, the session of its request.
+            byte[] AnswerTo(UdpRequest request) => new byte[] { (byte)UDP_OPERATION.PACKET_GET_FUNCTIONS_RESP, 0, 0, 0 }.Concat(request.Data[4..8]).ToArray();
+            Plant.Adapter.UdpRequests.Add(waiting);
+            try
+            {
+                Plant.Adapter.ProcessRcvUDPBuffer(AnswerTo(done), ai.IPAddr, ISMessages.IS_MSG_PORT, waiting.SrcPort);
+                Assert.False(waiting.IsReceived);
+                Plant.Adapter.ProcessRcvUDPBuffer(AnswerTo(waiting), ersc.IPAddr, ISMessages.IS_MSG_PORT, waiting.SrcPort);
+                Assert.True(waiting.IsReceived);
+            }
+            finally
+            {
+                Plant.Adapter.UdpRequests.Remove(waiting);
+            }
+        }
+
+        [Fact]
         public void StartTraceTask_ReturnsTheModulesCode()
         {
             var ai = Plant.Node(PlantFixture.AI);
