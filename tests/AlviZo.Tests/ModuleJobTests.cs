@@ -79,9 +79,6 @@ namespace AlviZo.Tests
             Assert.Equal(Plant.Ip(144), mover.StrIPAddr);
             Assert.Equal("255.255.255.0", mover.SubnetMask);
             Assert.True(Logged(PlantFixture.MOVER, $"PACKET_SET_IP_SERIAL {Plant.Ip(144)} 255.255.255.0"));
-            // The request goes out three times and the module answers each copy: the late answers
-            // pass before the next Set IP, which would otherwise take one of them for its own.
-            Thread.Sleep(100);
 
             var results = new ISNode[] { mover, Plant.Node(PlantFixture.LOCKER) }.ReorderIPs().ToList();
             Assert.All(results, r => Assert.Equal(OPER_STATE.OK, r.Result));
@@ -169,8 +166,6 @@ namespace AlviZo.Tests
                 new[] { functions[0].Type, functions[0].BitLen, functions[0].RegNumber, functions[0].BitOffset, functions[0].MinVal, functions[0].MaxVal, functions[0].CustomerID });
             Assert.Equal("Accel", functions[1].Name.TrimEnd('\0'));
             Assert.Equal(255, functions[1].MaxVal);
-            // The request goes out twice; the AI's late second answer must pass before the next one.
-            Thread.Sleep(100);
             Assert.Equal("Lift", Plant.Node(PlantFixture.ERSC).ReadCustomFunctions().Single().Name.TrimEnd('\0'));
         }
 
